@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
-using ALMERO.Veri;
-using ALMERO.Arayuz;
+using CY.Veri;
+using CY.Arayuz;
 using static FasonBant.FbArayuz;
 namespace FasonBant;
 

@@ -1,7 +1,7 @@
 using System.Collections.Specialized;
-using ALMERO.Arayuz;
-using ALMERO.Belge;
-using ALMERO.Veri;
+using CY.Arayuz;
+using CY.Belge;
+using CY.Veri;
 using System.Windows;
 using System.Windows.Controls;
 using Brushes = System.Windows.Media.Brushes;
@@ -278,7 +278,7 @@ public static class AySonuSayfasi
             new TabloSutunu("Ödenecek", true, "Auto"),
             new TabloSutunu("Uyarılar", false, "1.6*", 180, dolgu: true),
             new TabloSutunu("Hakediş", false, "Auto"),
-        }, satirlar, bosMetni: "Bu dönemde çalışan personel yok.");
+        }, satirlar, yerBos: "Bu dönemde çalışan personel yok.");
 
         var icerik = Ui.Dikey(0, Ui.GenisTablo(tablo));
         // The action buttons are added only when at least one worker row exists.

@@ -4,9 +4,9 @@ using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using ALMERO.Arayuz;
-using ALMERO.Veri;
-using static ALMERO.Arayuz.Ui;
+using CY.Arayuz;
+using CY.Veri;
+using static CY.Arayuz.Ui;
 using static FasonBant.Fb;
 
 namespace FasonBant
@@ -161,7 +161,7 @@ namespace FasonBant
             // there are no rows, so the empty text shows instead.
             TabloGorunumu matris = Ui.Tablo(sut, satirlar,
                 rows.Count == 0 ? null : new object[] { Ui.Kalin("Toplam"), null }.Concat(top.Select(v => Ui.Kalin(Tr.SayiBicim(v)))).Concat(new object[] { null }).ToArray(),
-                emptyText: "Asorti girilmemiş.");
+                yerBos: "Asorti girilmemiş.");
 
             var tah = TerminTahmin(app, ie);
             // Any risk value other than the three known colours falls back to grey, so the card
@@ -232,7 +232,7 @@ namespace FasonBant
             }, 2, 10, 0);
             var sut = new[] { new TabloSutunu("Renk"), new TabloSutunu("Beden"), new TabloSutunu("Oran", true), new TabloSutunu("Sipariş", true),
                 new TabloSutunu("Kesilen", true), new TabloSutunu("Fark", true), new TabloSutunu("Demet", true), new TabloSutunu("Demet no", true) };
-            return Ui.Bolum("Kesim ve demet özeti", Ui.Dikey(12, ozet, Ui.Tablo(sut, satirlar, emptyText: "Kalem yok.")));
+            return Ui.Bolum("Kesim ve demet özeti", Ui.Dikey(12, ozet, Ui.Tablo(sut, satirlar, yerBos: "Kalem yok.")));
         }
 
         /// <summary>Personel özeti: yas (18 altı uyarısı), yıllık fazla mesai (270 saat üst sınırı), bu ayın adet/dk/parça başı
@@ -338,7 +338,7 @@ namespace FasonBant
             }).ToList();
             // Row indexes map straight onto liste, because satirlar is built from it in the same
             // order.
-            TabloGorunumu g = Ui.Tablo(sutunlar, satirlar, onSatir: i => Gezgin.Ac("is_emri", liste[i].Ie.Id));
+            TabloGorunumu g = Ui.Tablo(sutunlar, satirlar, onSecim: i => Gezgin.Ac("is_emri", liste[i].Ie.Id));
             var alt = Ui.Baglanti("Tüm termin riski raporu →", () => Gezgin.Rapor("termin-riski"));
             alt.Margin = new Thickness(14, 8, 14, 10);
             return Ui.Dikey(0, g, alt);

@@ -7,9 +7,9 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using ALMERO.Arayuz;
-using ALMERO.Belge;
-using ALMERO.Veri;
+using CY.Arayuz;
+using CY.Belge;
+using CY.Veri;
 
 /// <summary>
 /// Bant adet girişi sayfası: barkod okutun (ya da açık iş emirleri listesinden iş emri seçin) → personel + operasyon + renk/beden
