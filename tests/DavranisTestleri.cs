@@ -7,20 +7,13 @@ namespace FasonBant.Tests;
 /// <summary>The behaviour tests that FbTestler registers, each run through the launcher's runner.</summary>
 public class DavranisTestleri
 {
-    private static Davranis Kayitlar()
-    {
-        var d = new Davranis();
-        new FasonBantSektoru().Davranislar(d);
-        return d;
-    }
-
-    public static IEnumerable<object[]> Adlar() => Kayitlar().Testler.Select(t => new object[] { t.Ad });
+    public static IEnumerable<object[]> Adlar() => Ortam.Kayitlar().Testler.Select(t => new object[] { t.Ad });
 
     [Theory]
     [MemberData(nameof(Adlar))]
     public void DavranisTesti(string ad)
     {
-        var sonuc = Assert.Single(Baslat.Sina(Kayitlar(), yalniz: ad));
+        var sonuc = Assert.Single(Baslat.Sina(Ortam.Kayitlar(), yalniz: ad));
         Assert.True(sonuc.Hata is null, sonuc.Hata);
     }
 }

@@ -1,0 +1,19 @@
+using System.IO;
+using CY.Arayuz;
+using CY.Veri;
+
+namespace FasonBant.Tests;
+
+/// <summary>A fresh application on a temporary database, with the module's registrations.</summary>
+public static class Ortam
+{
+    public static Davranis Kayitlar()
+    {
+        var d = new Davranis();
+        new FasonBantSektoru().Davranislar(d);
+        return d;
+    }
+
+    public static Uygulama Yeni(string rol = "yonetici") =>
+        new(Path.Combine(Path.GetTempPath(), "fb-test-" + Guid.NewGuid().ToString("N") + ".db"), Kayitlar(), rol);
+}
