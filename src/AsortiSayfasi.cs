@@ -101,7 +101,7 @@ public static class AsortiSayfasi
 
         var s = new SayfaIcerigi(Ui.Dikey(16), null) { AltBaslik = emir.Metin("no") + " · " + (model?.Metin("model_adi") ?? string.Empty) };
         s.Aksiyonlar.Add(Ui.Buton("İş emri föyü", "hayalet", "yazdir", () => Gezgin.Yazdir("is_emri", id, "is-emri-foyu")));
-        s.Aksiyonlar.Add(Ui.Buton("Bant adet girişi", "hayalet", "fabrika", () => Gezgin.Sayfa("hizli-adet", new { is_emri_id = id })));
+        s.Aksiyonlar.Add(Ui.Buton("Bant adet girişi", "hayalet", "fabrika", () => Gezgin.Sayfa("hizli-adet", new { id })));
         var icerik = s.Icerik;
         icerik.Children.Add(ist);
         icerik.Children.Add(segment);

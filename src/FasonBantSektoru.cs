@@ -258,21 +258,21 @@ public sealed class FasonBantSektoru : ArayuzSektoru
             "termin_tarihi ASC", 1).FirstOrDefault();
         if (ie is not null)
         {
-            yield return new EkranSenaryosu("sayfa-asorti-is-emri", "s:asorti", new { Id = ie.Id });
-            yield return new EkranSenaryosu("sayfa-asorti-atolyede", "s:asorti", new { Id = ie.Id, Durum = "atolyede" });
-            yield return new EkranSenaryosu("sayfa-hizli-adet-is-emri", "s:hizli-adet", new { Id = ie.Id });
+            yield return new EkranSenaryosu("sayfa-asorti-is-emri", "s:asorti", new { id = ie.Id });
+            yield return new EkranSenaryosu("sayfa-asorti-atolyede", "s:asorti", new { id = ie.Id, g = "atolyede" });
+            yield return new EkranSenaryosu("sayfa-hizli-adet-is-emri", "s:hizli-adet", new { id = ie.Id });
         }
         // If no client with this short name exists, the first main-company client is used instead.
         var cari = app.Listele("cari", new Kosul { ["kisa_ad"] = "Mavi Kıyı" }, "id ASC", 1).FirstOrDefault()
                    ?? app.Listele("cari", new Kosul { ["tur"] = "ana_firma" }, "id ASC", 1).FirstOrDefault();
         if (cari is not null)
-            yield return new EkranSenaryosu("sayfa-eslestirme-cari", "s:eslestirme", new { CariId = cari.Id });
+            yield return new EkranSenaryosu("sayfa-eslestirme-cari", "s:eslestirme", new { cari = cari.Id });
         var fasoncu = app.Listele("cari", new Kosul { ["tur"] = "fasoncu" }, "id ASC", 1).FirstOrDefault();
         if (fasoncu is not null)
             yield return new EkranSenaryosu("sayfa-eslestirme-fasoncu", "s:eslestirme",
-                new { CariId = fasoncu.Id, BaslangicTarihi = Tr.TarihEkle(Tr.Bugun(), -40) });
+                new { cari = fasoncu.Id, bas = Tr.TarihEkle(Tr.Bugun(), -40) });
         // Invariant culture keeps the period text as "yyyy-MM" whatever the machine culture is.
-        yield return new EkranSenaryosu("sayfa-ay-sonu-bu-ay", "s:ay-sonu", new { Donem = Saat.Bugun.ToString("yyyy-MM", CultureInfo.InvariantCulture) });
-        yield return new EkranSenaryosu("rapor-is-emri-durum-tum", "r:is-emri-durum", new { AcikSadece = "1" });
+        yield return new EkranSenaryosu("sayfa-ay-sonu-bu-ay", "s:ay-sonu", new { donem = Saat.Bugun.ToString("yyyy-MM", CultureInfo.InvariantCulture) });
+        yield return new EkranSenaryosu("rapor-is-emri-durum-tum", "r:is-emri-durum", new { tum = "1" });
     }
 }

@@ -186,8 +186,8 @@ namespace FasonBant
             var butonlar = new WrapPanel();
             foreach (Button b in new[]
             {
-                Ui.Buton("Asorti matrisi", "ikincil", "izgara", () => Gezgin.Sayfa("asorti", new { is_emri = ie.Id })),
-                Ui.Buton("Bant adet girişi", "ikincil", "fabrika", () => Gezgin.Sayfa("hizli-adet", new { is_emri = ie.Id })),
+                Ui.Buton("Asorti matrisi", "ikincil", "izgara", () => Gezgin.Sayfa("asorti", new { id = ie.Id })),
+                Ui.Buton("Bant adet girişi", "ikincil", "fabrika", () => Gezgin.Sayfa("hizli-adet", new { id = ie.Id })),
                 Ui.Buton("Ana firmaya WhatsApp durum özeti", "hayalet", "whatsapp", () => Ileti.Baglanti(Whatsapp(cari?["telefon"], IeOzetMetni(app, ie)))),
             })
             { b.Margin = new Thickness(0, 0, 8, 6); butonlar.Children.Add(b); }

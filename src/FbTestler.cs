@@ -113,9 +113,9 @@ public static class FbTestler
                 "Son operasyon 80 adet bant çıkışı olmalı ve durum ütü-paket: " + ie2.Metin("uretilen_toplam") + " / " + ie2.Metin("durum"));
 
             var f = app.Bul("uretim_fisi", fis);
-            // The expected amount uses the dakika_ucreti sector setting, with 0.34 as the
-            // fallback, rounded to 2 decimals as the code does.
-            var ucret = Fb.Yuvarla(8.5m * app.SektorAyarOndalik("dakika_ucreti", 0.34m), 2);
+            // The expected amount is the 85 earned minutes at the dakika_ucreti sector setting, with
+            // 0.34 as the fallback, rounded to 2 decimals as the code does.
+            var ucret = Fb.Yuvarla(85m * app.SektorAyarOndalik("dakika_ucreti", 0.34m), 2);
             app.Dogrula(Math.Abs(f.Ondalik("toplam_kazanilan_dk") - 85m) < 0.01m && Math.Abs(f.Ondalik("toplam_tutar") - ucret) < 0.01m,
                 "Kazanılan dk 85 ve parça başı " + Tr.SayiKisa(ucret, 2) + " olmalı: " + f.Metin("toplam_kazanilan_dk") + " / " + f.Metin("toplam_tutar"));
 

@@ -231,7 +231,7 @@ public static class Tr
 
     public static string TrKucuk(string s) => s.Replace('I', 'ı').Replace('İ', 'i').ToLowerInvariant();
 
-    public static string H(string s) => System.Net.WebUtility.HtmlEncode(s);
+    public static string H(string s) => s.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;");
 
     public static string Kisalt(string s, int max) => s.Length <= max ? s : s[..Math.Max(0, max - 1)] + "…";
 
