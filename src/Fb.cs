@@ -4,8 +4,8 @@ using CY.Veri;
 
 namespace FasonBant;
 
-/// <summary>FasonBant iş kuralları: iş emri, asorti, kesim, bant, termin, barkod.</summary>
-public static partial class Fb
+/// <summary>FasonBant iş kuralları: iş emri, asorti, kesim, bant, termin, barkod, irsaliye, mutabakat, kasa, personel, puantaj, hakediş.</summary>
+public static class Fb
 {
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
@@ -39,7 +39,7 @@ public static partial class Fb
     /// <summary>Para tutarlarını görebilen roller (bant ve üretim girişçileri göremez).</summary>
     public static bool ParaGorur(Uygulama app) => app.Kimlik.Rol is not ("bant" or "uretim");
 
-    // ============================================================ iş emri (issue 3)
+    // ============================================================ iş emri
 
     public sealed record BantGunu(long Cikis, decimal Verim, long GunlukHedef, long SaatlikHedef, Kayit? IsEmri);
     public sealed record TerminSonucu(string? Tarih, string? Risk, decimal Gunluk, string? Kaynak, long Kalan);
@@ -418,5 +418,427 @@ public static partial class Fb
         foreach (var (a, _) in o.Where(x => x.Value > 0).OrderByDescending(x => x.Value))
             if (kalan-- > 0) s[a]++;
         return s;
+    }
+
+    // ============================================================ irsaliye, kalite, mutabakat, kasa
+
+    public static readonly IReadOnlyDictionary<string, string> IrsaliyeTurleri = new Dictionary<string, string>
+    {
+        ["kesimli_parca_girisi"] = "Kesimli parça girişi",
+        ["musteriye_sevk"] = "Müşteriye sevk",
+        ["tamire_gelen"] = "Tamire gelen",
+        ["fasona_sevk"] = "Fasona sevk",
+        ["fasondan_donus"] = "Fasondan dönüş",
+    };
+
+    private static readonly string[] OnayliDurumlar = { "onaylandi", "faturalandi", "odendi" };
+
+    /// <summary>
+    /// İş emrinin renk-beden bazında kümülatif hareketleri (gelen, sevk, tamire_gelen, fasona, fasondan, fire,
+    /// fire_atolye); <paramref name="haricIrsaliye"/> sayılmaz.
+    /// </summary>
+    public static Dictionary<string, Dictionary<string, decimal>> IeHareket(Uygulama app, long isEmriId, long haricIrsaliye = 0)
+    {
+        var h = new Dictionary<string, Dictionary<string, decimal>>(StringComparer.Ordinal);
+        void Ekle(Kayit s, string alan, decimal m)
+        {
+            var a = Anahtar(s["renk"], s["beden"]);
+            if (!h.TryGetValue(a, out var d)) h[a] = d = new Dictionary<string, decimal>(StringComparer.Ordinal);
+            d[alan] = H(d, alan) + m;
+        }
+        foreach (var s in app.Db.Satirlar("SELECT i.`tur`, l.`renk`, l.`beden`, l.`miktar` FROM `irsaliye_kalem` l JOIN `irsaliye` i ON i.`id` = l.`irsaliye_id`"
+                     + " WHERE i.`is_emri_id` = ? AND i.`id` != ? AND (l.`kalem_turu` IS NULL OR l.`kalem_turu` != ?)", isEmriId, haricIrsaliye, "malzeme"))
+            Ekle(s, s.Metin("tur") switch
+            {
+                "kesimli_parca_girisi" => "gelen",
+                "musteriye_sevk" => "sevk",
+                "fasona_sevk" => "fasona",
+                "fasondan_donus" => "fasondan",
+                var t => t,
+            }, s.Ondalik("miktar"));
+        foreach (var q in app.Listele("kalite_kontrol", new Kosul { ["is_emri_id"] = isEmriId }))
+        {
+            Ekle(q, "fire", q.Tam("fire_adet"));
+            if (q.Metin("fire_sorumlusu") == "atolye") Ekle(q, "fire_atolye", q.Tam("fire_adet"));
+        }
+        return h;
+    }
+
+    /// <summary>Yön, toplam adet, eşleşme / e-İrsaliye durumu; müşteriye sevkte renk-beden başına %2 tolerans.</summary>
+    public static void IrsaliyeOnce(Kayit k, Kayit? eski, Uygulama app, List<Kayit>? kalemler)
+    {
+        var tur = k.Metin("tur");
+        if (!IrsaliyeTurleri.ContainsKey(tur)) throw new Hata("İrsaliye türü seçin.");
+        if (Cevir.Bos(k["tarih"])) k["tarih"] = Tr.Bugun();
+        bool gelen = tur is "kesimli_parca_girisi" or "tamire_gelen" or "fasondan_donus";
+        k["yon"] = gelen ? "gelen" : "giden";
+        if (gelen) k["eslesme_durumu"] = Cevir.Bos(k["karsi_belge_no"]) ? "acik" : "eslesti";
+        else
+        {
+            k["eslesme_durumu"] = null;
+            if (Cevir.Bos(k["e_irsaliye_durum"])) k["e_irsaliye_durum"] = "hazirlanacak";
+        }
+        var urun = (kalemler ?? app.Kalemler("irsaliye", k.Id)).Where(s => s.Metin("kalem_turu") != "malzeme").ToList();
+        if (urun.Any(s => s.Ondalik("miktar") < 0)) throw new Hata("İrsaliye miktarı eksi olamaz.");
+        k["toplam_adet"] = (long)urun.Sum(s => s.Ondalik("miktar"));
+
+        if (tur != "musteriye_sevk" || k.TamVeyaNull("is_emri_id") is not long ie) return;
+        var h = IeHareket(app, ie, k.Id);
+        var asorti = app.Kalemler("is_emri", ie);
+        decimal Net(Dictionary<string, decimal>? x) => H(x, "sevk") - H(x, "tamire_gelen");
+        foreach (var g in urun.GroupBy(s => Anahtar(s["renk"], s["beden"])))
+        {
+            bool tum = g.Key == "|";
+            decimal kaynak = asorti.Where(a => tum || Anahtar(a["renk"], a["beden"]) == g.Key).Sum(Kaynak);
+            decimal once = tum ? h.Values.Sum(Net) : Net(h.GetValueOrDefault(g.Key));
+            decimal bu = (tum ? urun : (IEnumerable<Kayit>)g).Sum(s => s.Ondalik("miktar"));
+            if (once + bu > kaynak * 1.02m)
+                throw new Hata((tum ? "İş emri" : g.Key.Replace("|", " / ")) + ": sevk " + Tr.SayiKisa(once + bu, 0)
+                    + " adet, gelen kesimli / kesilen " + Tr.SayiKisa(kaynak, 0) + " adedin %2 toleransını aşıyor (en çok "
+                    + Tr.SayiKisa(Math.Floor(kaynak * 1.02m), 0) + ").");
+        }
+    }
+
+    /// <summary>İrsaliyenin iş emrini (ve taşındıysa eskisini) yeniler.</summary>
+    public static void IrsaliyeYenile(Uygulama app, Kayit k, Kayit? eski)
+    {
+        IsEmriYenile(app, k.TamVeyaNull("is_emri_id"));
+        if (eski is not null && eski.TamVeyaNull("is_emri_id") != k.TamVeyaNull("is_emri_id"))
+            IsEmriYenile(app, eski.TamVeyaNull("is_emri_id"));
+    }
+
+    /// <summary>Kalite kontrol kaydı: iş emri zorunlu, adetler eksi olamaz.</summary>
+    public static void KkOnce(Kayit k, Kayit? eski, Uygulama app)
+    {
+        if (Cevir.Bos(k["is_emri_id"])) throw new Hata("Kalite kontrol için iş emri seçin.");
+        if (k.Tam("lot_adet") < 0 || k.Tam("hatali_adet") < 0 || k.Tam("fire_adet") < 0) throw new Hata("Adetler eksi olamaz.");
+        if (Cevir.Bos(k["tarih"])) k["tarih"] = Tr.Bugun();
+    }
+
+    /// <summary>Cari için mutabakata girmemiş dönem irsaliyeleri (ana firma: sevk ve tamire gelen; fasoncu: fasondan dönüş).</summary>
+    public static IEnumerable<Kayit> MutabakatAdaylari(Uygulama app, long cariId, string bas, string bit) =>
+        app.Listele("irsaliye", new Kosul
+        {
+            ["cari_id"] = cariId,
+            ["tur"] = app.Bul("cari", cariId)?.Metin("tur") == "fasoncu" ? new[] { "fasondan_donus" } : new[] { "musteriye_sevk", "tamire_gelen" },
+            ["mutabakat_id"] = null,
+            ["tarih >="] = bas,
+            ["tarih <="] = bit,
+        }, "tarih ASC, id ASC");
+
+    /// <summary>
+    /// Seçilen irsaliyelerden taslak mutabakat: irsaliye başına bir satır (tamire gelen eksi), iş emirlerinin onaylı
+    /// atölye fireleri kesinti olarak; irsaliyeler ve kesilen fire kayıtları mutabakata bağlanır.
+    /// </summary>
+    public static long MutabakatOlustur(Uygulama app, long cariId, IEnumerable<long> irsaliyeIdleri, string bas, string bit)
+    {
+        var cari = app.Bul("cari", cariId) ?? throw new Hata("Cari bulunamadı.");
+        bool fason = cari.Metin("tur") == "fasoncu";
+        var idler = irsaliyeIdleri.Distinct().ToList();
+        if (idler.Count == 0) throw new Hata("Mutabakat için en az bir irsaliye seçin.");
+        var satirlar = new List<Kayit>();
+        var fireler = new List<long>();
+        var isler = new HashSet<long>();
+        foreach (var iid in idler)
+        {
+            var irs = app.Bul("irsaliye", iid) ?? throw new Hata("İrsaliye bulunamadı (#" + iid + ").");
+            if (irs.Tam("cari_id") != cariId) throw new Hata(irs.Metin("no") + " bu cariye ait değil.");
+            if (!Cevir.Bos(irs["mutabakat_id"])) throw new Hata(irs.Metin("no") + " zaten bir mutabakata bağlı.");
+            var ie = irs.TamVeyaNull("is_emri_id") is long e ? app.Bul("is_emri", e) : null;
+            var s = new Kayit
+            {
+                ["irsaliye_id"] = iid,
+                ["is_emri_id"] = ie?.Id,
+                ["aciklama"] = irs.Metin("no") + " · " + IrsaliyeTurleri.GetValueOrDefault(irs.Metin("tur"), irs.Metin("tur")),
+                ["sevk_adet"] = irs.Tam("toplam_adet") * (irs.Metin("tur") == "tamire_gelen" ? -1 : 1),
+                ["birim_fiyat"] = ie?.Ondalik(fason ? "fasoncu_birim_fiyati" : "birim_iscilik_fiyati") ?? 0m,
+            };
+            if (ie is not null && isler.Add(ie.Id))
+            {
+                var q = app.Listele("kalite_kontrol", new Kosul
+                {
+                    ["is_emri_id"] = ie.Id, ["fire_sorumlusu"] = "atolye", ["musteri_onayli"] = 1, ["mutabakat_id"] = null, ["fire_adet >"] = 0,
+                });
+                if (q.Count > 0)
+                {
+                    s["fire_adet"] = q.Sum(f => f.Tam("fire_adet"));
+                    s["fire_birim_bedeli"] = cari.Ondalik("fire_birim_bedeli");
+                    fireler.AddRange(q.Select(f => f.Id));
+                }
+            }
+            satirlar.Add(s);
+        }
+        long id = 0;
+        app.Db.Islem(() =>
+        {
+            id = app.Kaydet("mutabakat", new Kayit
+            {
+                ["cari_id"] = cariId,
+                ["yon"] = fason ? "borc" : "alacak",
+                ["donem_bas"] = bas,
+                ["donem_bit"] = bit,
+                ["durum"] = "taslak",
+                ["vade_tarihi"] = cari.Tam("vade_gun") > 0 ? Tr.TarihEkle(Tr.Bugun(), (int)cari.Tam("vade_gun")) : null,
+            }, null, satirlar, KaydetSecenek.SessizSecenek);
+            foreach (var f in fireler) app.Db.Guncelle("kalite_kontrol", new Kayit { ["mutabakat_id"] = id }, f);
+        });
+        return id;
+    }
+
+    /// <summary>Satır ve başlık hesabı (matrah, KDV, tevkifat, ödenecek, kalan); başka mutabakattaki irsaliye reddedilir.</summary>
+    public static void MutabakatOnce(Kayit k, Kayit? eski, Uygulama app, List<Kayit>? kalemler)
+    {
+        decimal matrah = 0;
+        foreach (var s in kalemler ?? app.Kalemler("mutabakat", k.Id))
+        {
+            if (s.TamVeyaNull("irsaliye_id") is long iid && app.Bul("irsaliye", iid) is { } irs
+                && irs.TamVeyaNull("mutabakat_id") is long mid && mid != k.Id)
+                throw new Hata(irs.Metin("no") + " irsaliyesi zaten " + app.GorunumAdi("mutabakat", mid) + " mutabakatına bağlı.");
+            s["tutar"] = Yuvarla(s.Tam("sevk_adet") * s.Ondalik("birim_fiyat"), 2);
+            s["kesinti_tutari"] = Yuvarla(s.Tam("fire_adet") * s.Ondalik("fire_birim_bedeli"), 2);
+            s["net_tutar"] = s.Ondalik("tutar") - s.Ondalik("kesinti_tutari") + s.Ondalik("ek_ucret");
+            matrah += s.Ondalik("net_tutar");
+        }
+        if (Cevir.Bos(k["kdv_orani"])) k["kdv_orani"] = app.SektorAyarOndalik("kdv_orani", 20);
+        if (Cevir.Bos(k["tevkifat_yuzde"]))
+            k["tevkifat_yuzde"] = app.Bul("cari", k.Tam("cari_id"))?.Tam("tevkifat_uygulanir") == 1 ? app.SektorAyarOndalik("tevkifat_yuzde", 70) : 0m;
+        var kdv = Yuvarla(matrah * k.Ondalik("kdv_orani") / 100, 2);
+        var tevkif = Yuvarla(kdv * k.Ondalik("tevkifat_yuzde") / 100, 2);
+        k["matrah"] = matrah;
+        k["kdv_tutari"] = kdv;
+        k["tevkif_edilen_kdv"] = tevkif;
+        k["odenecek_tutar"] = matrah + kdv - tevkif;
+        k["kalan"] = matrah + kdv - tevkif - k.Ondalik("tahsil_edilen");
+        if (k.Metin("durum") == "gonderildi" && eski?.Metin("durum") != "gonderildi" && Cevir.Bos(k["gonderim_tarihi"]))
+            k["gonderim_tarihi"] = Tr.Simdi();
+    }
+
+    /// <summary>Satırlardaki irsaliyeleri mutabakata bağlar; satırdan çıkarılan irsaliye ve fire kesintisinin bağını çözer.</summary>
+    public static void MutabakatSonra(Kayit k, Kayit? eski, Uygulama app, List<Kayit>? kalemler)
+    {
+        if (kalemler is null) return;
+        app.Db.Calistir("UPDATE `irsaliye` SET `mutabakat_id` = NULL WHERE `mutabakat_id` = ?", k.Id);
+        foreach (var s in kalemler)
+            if (s.TamVeyaNull("irsaliye_id") is long iid)
+                app.Db.Guncelle("irsaliye", new Kayit { ["mutabakat_id"] = k.Id }, iid);
+        var fireli = kalemler.Where(s => s.Tam("fire_adet") > 0).Select(s => s.Tam("is_emri_id")).ToHashSet();
+        foreach (var q in app.Listele("kalite_kontrol", new Kosul { ["mutabakat_id"] = k.Id }))
+            if (!fireli.Contains(q.Tam("is_emri_id"))) app.Db.Guncelle("kalite_kontrol", new Kayit { ["mutabakat_id"] = null }, q.Id);
+    }
+
+    /// <summary>Silinen mutabakatın irsaliye ve fire bağlarını çözer (bir sonraki mutabakata girebilsinler).</summary>
+    public static void MutabakatSilOnce(Kayit k, Uygulama app)
+    {
+        app.Db.Calistir("UPDATE `irsaliye` SET `mutabakat_id` = NULL WHERE `mutabakat_id` = ?", k.Id);
+        app.Db.Calistir("UPDATE `kalite_kontrol` SET `mutabakat_id` = NULL WHERE `mutabakat_id` = ?", k.Id);
+    }
+
+    /// <summary>Kasa hareketi: tutar artı olmalı; tahsilat giriştir; çek / senet portföyde başlar.</summary>
+    public static void KasaOnce(Kayit k, Kayit? eski, Uygulama app)
+    {
+        if (k.Ondalik("tutar") <= 0) throw new Hata("Tutar sıfırdan büyük olmalı.");
+        if (Cevir.Bos(k["tarih"])) k["tarih"] = Tr.Bugun();
+        if (Cevir.Bos(k["cari_id"]) && k.TamVeyaNull("mutabakat_id") is long mid)
+            k["cari_id"] = app.Bul("mutabakat", mid)?["cari_id"];
+        k["giris"] = k.Metin("tur") == "tahsilat" ? k.Ondalik("tutar") : 0m;
+        if (k.Metin("odeme_sekli") is "cek" or "senet" && Cevir.Bos(k["cek_durumu"])) k["cek_durumu"] = "portfoyde";
+    }
+
+    /// <summary>Bağlı mutabakat(lar)ın tahsil edilen / kalan tutarı (onaylı ve kalanı bitmişse "ödendi") ve bağlı hakedişin ödeneni.</summary>
+    public static void KasaSonra(Kayit k, Kayit? eski, Uygulama app)
+    {
+        foreach (var mid in new[] { k.Tam("mutabakat_id"), eski?.Tam("mutabakat_id") ?? 0 }.Where(x => x > 0).Distinct())
+        {
+            if (app.Bul("mutabakat", mid) is not { } m) continue;
+            var tahsil = Yuvarla(Cevir.Ondalik(app.Db.Deger("SELECT COALESCE(SUM(`tutar`), 0) FROM `kasa_hareket` WHERE `mutabakat_id` = ?", mid)), 2);
+            var kalan = m.Ondalik("odenecek_tutar") - tahsil;
+            var g = new Kayit { ["tahsil_edilen"] = tahsil, ["kalan"] = kalan };
+            if (kalan <= 0.009m && m.Metin("durum") is "onaylandi" or "faturalandi") g["durum"] = "odendi";
+            else if (kalan > 0.009m && m.Metin("durum") == "odendi") g["durum"] = Cevir.Bos(m["fatura_no"]) ? "onaylandi" : "faturalandi";
+            app.Db.Guncelle("mutabakat", g, mid);
+        }
+        // Personel ücret ödemesi: bağlı hakedişin ödenen / kalan tutarı.
+        foreach (var hid in new[] { k.Tam("personel_hakedis_id"), eski?.Tam("personel_hakedis_id") ?? 0 }.Where(x => x > 0).Distinct())
+        {
+            if (app.Bul("personel_hakedis", hid) is not { } h) continue;
+            var odenen = Cevir.Ondalik(app.Db.Deger("SELECT COALESCE(SUM(`tutar`), 0) FROM `kasa_hareket` WHERE `personel_hakedis_id` = ?", hid));
+            app.Db.Guncelle("personel_hakedis", new Kayit { ["odenen"] = odenen, ["kalan"] = h.Ondalik("odenecek") - odenen }, hid);
+        }
+    }
+
+    /// <summary>Cari bakiye (pozitif: alacaklıyız): onaylı mutabakatlar (borç eksi) − tahsilatlar + ödemeler.</summary>
+    public static decimal CariBakiye(Uygulama app, long cariId) => Yuvarla(
+        app.Listele("mutabakat", new Kosul { ["cari_id"] = cariId, ["durum"] = OnayliDurumlar })
+            .Sum(m => (m.Metin("yon") == "borc" ? -1 : 1) * m.Ondalik("odenecek_tutar"))
+        - app.Listele("kasa_hareket", new Kosul { ["cari_id"] = cariId, ["tur"] = new[] { "tahsilat", "odeme" } })
+            .Sum(h => (h.Metin("tur") == "tahsilat" ? 1 : -1) * h.Ondalik("tutar")), 2);
+
+    // ============================================================ personel, puantaj, hakediş
+
+    public sealed record HakedisSonucu(Kayit Veri, List<string> Uyarilar);
+
+    private static readonly string[] Aylar = "Ocak Şubat Mart Nisan Mayıs Haziran Temmuz Ağustos Eylül Ekim Kasım Aralık".Split(' ');
+
+    /// <summary>Bugün itibarıyla tamamlanmış yaş; doğum tarihi yoksa null.</summary>
+    public static long? Yas(object? dogumTarihi) => Cevir.Tarih(dogumTarihi) is { } d ? YasTarihte(d, Saat.Bugun) : null;
+
+    private static long YasTarihte(DateTime dogum, DateTime tarih)
+    {
+        var yas = tarih.Year - dogum.Year;
+        if (dogum.Date > tarih.Date.AddYears(-yas)) yas--;
+        return yas;
+    }
+
+    public static string OncekiDonem() => Saat.Bugun.AddMonths(-1).ToString("yyyy-MM", Inv);
+
+    /// <summary>Dönemin ilk ve son günü.</summary>
+    public static (string Bas, string Bit) DonemAralik(string donem)
+    {
+        var bas = DateTime.ParseExact(donem + "-01", "yyyy-MM-dd", Inv);
+        return (T(bas), T(bas.AddMonths(1).AddDays(-1)));
+    }
+
+    /// <summary>Bu ay ve önceki 12 ay, yeniden eskiye: "yyyy-MM" → "Mart 2027".</summary>
+    public static OrderedDictionary<string, string> DonemSecenekleri()
+    {
+        var d = new OrderedDictionary<string, string>();
+        for (var i = 0; i <= 12; i++)
+        {
+            var ay = Saat.Bugun.AddMonths(-i);
+            d[ay.ToString("yyyy-MM", Inv)] = Aylar[ay.Month - 1] + " " + ay.Year.ToString(Inv);
+        }
+        return d;
+    }
+
+    /// <summary>Asgari çalışma yaşı 15.</summary>
+    public static void PersonelOnce(Kayit k, Kayit? eski, Uygulama app)
+    {
+        if (Yas(k["dogum_tarihi"]) < 15)
+            throw new Hata("15 yaşından küçükler çalıştırılamaz; personel kaydedilemez.");
+    }
+
+    /// <summary>Saatlerden çalışma ve fazla mesai (günde 7,5 saat normal); kişi + gün tekil,
+    /// 18 yaş altına fazla mesai / gece çalışması yok, yılda en çok 270 saat fazla mesai.</summary>
+    public static void PuantajOnce(Kayit k, Kayit? eski, Uygulama app)
+    {
+        if (eski?.Tam("kilitli") == 1 && !Yonetici(app))
+            throw new Hata("Kilitli puantaj değiştirilemez (onaylı hakediş dönemi).");
+        var pid = k.Tam("personel_id");
+        var tarih = Gun(k["tarih"]);
+        if (tarih.Length == 0) throw new Hata("Puantaj tarihi girilmeli.");
+        k["tarih"] = tarih;
+        var haric = eski?.Id ?? 0;
+        if (app.Say("puantaj", new Kosul { ["personel_id"] = pid, ["tarih"] = tarih, ["id !="] = haric }) > 0)
+            throw new Hata("Bu personelin " + Tr.TarihBicim(tarih) + " tarihli puantajı zaten var.");
+
+        if (k.Metin("durum") is not ("geldi" or ""))
+        {
+            k["calisma_saati"] = 0m;
+            k["fazla_mesai_saat"] = 0m;
+        }
+        else if (TimeSpan.TryParse(k.Metin("giris_saati"), Inv, out var gir) && TimeSpan.TryParse(k.Metin("cikis_saati"), Inv, out var cik))
+        {
+            var sure = (decimal)(cik - gir).TotalHours;
+            if (sure < 0) sure += 24;
+            sure = Yuvarla(sure - k.Ondalik("mola_dk") / 60m, 2);
+            k["calisma_saati"] = sure;
+            k["fazla_mesai_saat"] = Math.Max(0, sure - 7.5m);
+        }
+
+        var fm = k.Ondalik("fazla_mesai_saat");
+        var p = app.Bul("personel", pid) ?? throw new Hata("Puantaj için personel seçilmeli.");
+        if ((fm > 0 || k.Tam("gece_calismasi") == 1) && Cevir.Tarih(p["dogum_tarihi"]) is { } dt
+            && YasTarihte(dt, Cevir.Tarih(tarih)!.Value) < 18)
+            throw new Hata("18 yaşından küçük personele fazla mesai / gece çalışması yazılamaz.");
+        var yillik = fm > 0 ? YillikMesai(app, pid, tarih[..4], haric) : 0;
+        if (yillik + fm > 270)
+            throw new Hata("Yıllık fazla mesai 270 saati aşamaz (" + Tr.SayiKisa(yillik) + " saat yazılmış).");
+    }
+
+    /// <summary>Personelin yıl içindeki toplam fazla mesaisi; haricId (0: yok) sayılmaz.</summary>
+    public static decimal YillikMesai(Uygulama app, long personelId, string yil, long haricId) =>
+        Cevir.Ondalik(app.Db.Deger("SELECT COALESCE(SUM(`fazla_mesai_saat`),0) FROM `puantaj` WHERE `personel_id` = ? AND `tarih` LIKE ? AND `id` <> ?",
+            personelId, yil + "-%", haricId));
+
+    /// <summary>Dönemin net ücret ön hesabı (kaydedilmemiş personel_hakedis) ve uyarıları.</summary>
+    public static HakedisSonucu HakedisHesapla(Uygulama app, Kayit personel, string donem)
+    {
+        var (bas, bit) = DonemAralik(donem);
+        var uyarilar = new List<string>();
+        var parcaBasi = personel.Metin("ucret_tipi") == "parca_basi";
+        var asgari = app.SektorAyarOndalik("asgari_net_ucret", 28075.5m);
+        var aylik = personel.Ondalik("aylik_net_ucret");
+        if (aylik <= 0) aylik = asgari;
+
+        var pu = app.Listele("puantaj", new Kosul { ["personel_id"] = personel.Id, ["tarih >="] = bas, ["tarih <="] = bit });
+        if (pu.Count == 0) uyarilar.Add("Dönemde puantaj kaydı yok.");
+        // 30 gün − devamsızlık / ücretsiz izin / rapor − dönem içindeki giriş öncesi ve çıkış sonrası günler
+        decimal ucretli = 30 - pu.Count(r => r.Metin("durum") is "gelmedi" or "ucretsiz_izin" or "raporlu");
+        DateTime basT = Cevir.Tarih(bas)!.Value, bitT = Cevir.Tarih(bit)!.Value;
+        if (Cevir.Tarih(personel["ise_giris_tarihi"]) is { } giris && giris.Date > basT) ucretli -= (giris.Date - basT).Days;
+        if (Cevir.Tarih(personel["cikis_tarihi"]) is { } cikis && cikis.Date < bitT) ucretli -= (bitT - cikis.Date).Days;
+        ucretli = Math.Max(0, ucretli);
+        var mesai = pu.Sum(r => r.Ondalik("fazla_mesai_saat"));
+
+        var ur = app.Db.Satir(
+            "SELECT COALESCE(SUM(uk.`kazanilan_dk`),0) AS `dk`, COALESCE(SUM(uk.`tutar`),0) AS `tutar` FROM `uretim_kalem` uk " +
+            "JOIN `uretim_fisi` uf ON uf.`id` = uk.`uretim_fisi_id` WHERE uk.`personel_id` = ? AND uf.`tarih` >= ? AND uf.`tarih` <= ?",
+            personel.Id, bas, bit);
+        var dk = ur?.Ondalik("dk") ?? 0;
+        var parca = parcaBasi ? Yuvarla(ur?.Ondalik("tutar") ?? 0, 2) : 0m;
+        var sabit = parcaBasi ? 0m : Yuvarla(aylik / 30m * ucretli, 2);
+        var prim = Yuvarla(Math.Max(0, dk - app.SektorAyarOndalik("aylik_hedef_dk", 0)) * app.SektorAyarOndalik("hedef_ustu_dk_primi", 0), 2);
+        var mesaiUcreti = Yuvarla(mesai * aylik / 225m * 1.5m, 2);
+        var tamamlama = parcaBasi ? Math.Max(0, Yuvarla(asgari * ucretli / 30m - parca - mesaiUcreti, 2)) : 0m;
+        if (tamamlama > 0) uyarilar.Add("Asgari ücret tamamlaması: " + Tr.ParaBicim(tamamlama, "₺"));
+        var yillik = YillikMesai(app, personel.Id, donem[..4], 0);
+        if (yillik > 240) uyarilar.Add("Yıllık fazla mesai " + Tr.SayiKisa(yillik) + " / 270 saat.");
+
+        var h = new Kayit
+        {
+            ["personel_id"] = personel.Id,
+            ["donem"] = donem,
+            ["ucret_tipi"] = personel["ucret_tipi"],
+            ["calisilan_gun"] = (decimal)pu.Count(r => r.Metin("durum") == "geldi"),
+            ["ucretli_gun"] = ucretli,
+            ["fazla_mesai_saat"] = mesai,
+            ["kazanilan_dk"] = dk,
+            ["sabit_hakedis"] = sabit,
+            ["parca_basi_kazanc"] = parca,
+            ["prim"] = prim,
+            ["mesai_ucreti"] = mesaiUcreti,
+            ["asgari_tamamlama"] = tamamlama,
+            ["avans_kesinti"] = app.Listele("kasa_hareket", new Kosul { ["tur"] = "avans", ["personel_id"] = personel.Id, ["tarih >="] = bas, ["tarih <="] = bit })
+                .Sum(r => r.Ondalik("tutar")),
+            ["diger_kesinti"] = 0m,
+        };
+        h["odenecek"] = HakedisOdenecek(h);
+        return new HakedisSonucu(h, uyarilar);
+    }
+
+    /// <summary>Kazançlar toplamı − avans − diğer kesinti.</summary>
+    public static decimal HakedisOdenecek(Kayit h) => Yuvarla(h.Ondalik("sabit_hakedis") + h.Ondalik("parca_basi_kazanc") + h.Ondalik("prim")
+        + h.Ondalik("mesai_ucreti") + h.Ondalik("asgari_tamamlama") - h.Ondalik("avans_kesinti") - h.Ondalik("diger_kesinti"), 2);
+
+    /// <summary>Ödenecek / kalan; kişi + dönem tekil; onay ve onaylı kayıt yalnız yöneticide.</summary>
+    public static void HakedisOnce(Kayit k, Kayit? eski, Uygulama app)
+    {
+        if (!Yonetici(app) && (k.Metin("durum") != "taslak" || eski is not null && eski.Metin("durum") != "taslak"))
+            throw new Hata("Hakedişleri yalnızca yönetici onaylayabilir; onaylı hakediş değiştirilemez.");
+        if (app.Say("personel_hakedis", new Kosul { ["personel_id"] = k.Tam("personel_id"), ["donem"] = k.Metin("donem"), ["id !="] = eski?.Id ?? 0 }) > 0)
+            throw new Hata("Bu personelin " + k.Metin("donem") + " dönemi hakedişi zaten var.");
+        k["odenecek"] = HakedisOdenecek(k);
+        k["kalan"] = k.Ondalik("odenecek") - k.Ondalik("odenen");
+    }
+
+    /// <summary>Onaylanan hakediş dönemin puantajını ve personelin üretim fişlerini kilitler.</summary>
+    public static void HakedisSonra(Kayit k, Uygulama app)
+    {
+        if (k.Metin("durum") == "taslak") return;
+        var (bas, bit) = DonemAralik(k.Metin("donem"));
+        var pid = k.Tam("personel_id");
+        app.Db.Calistir("UPDATE `puantaj` SET `kilitli` = 1 WHERE `personel_id` = ? AND `tarih` >= ? AND `tarih` <= ?", pid, bas, bit);
+        app.Db.Calistir("UPDATE `uretim_fisi` SET `kilitli` = 1 WHERE `tarih` >= ? AND `tarih` <= ? AND `id` IN " +
+            "(SELECT `uretim_fisi_id` FROM `uretim_kalem` WHERE `personel_id` = ?)", bas, bit, pid);
     }
 }

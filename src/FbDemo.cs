@@ -172,8 +172,9 @@ public static class FbDemo
                     : R("tarih", G(g), "personel_id", p, "durum", durum));
             }
 
-        // ---------- Hakediş (önceki dönem): biri onaylı, biri taslak ----------
+        // ---------- Hakediş (önceki dönem): biri onaylı ve ödenmiş, biri taslak (avans düşülür) ----------
         var donem = Fb.OncekiDonem();
+        K("kasa_hareket", R("tarih", Tr.TarihEkle(Fb.DonemAralik(donem).Bas, 14), "tur", "avans", "personel_id", fatma, "tutar", 2000, "odeme_sekli", "nakit"));
         foreach (var p in new[] { ayse, fatma })
         {
             var h = Fb.HakedisHesapla(app, app.Bul("personel", p)!, donem);
@@ -182,7 +183,10 @@ public static class FbDemo
             k["personel_id"] = p; k["donem"] = donem; k["durum"] = "taslak";
             k["uyarilar"] = h.Uyarilar.Count > 0 ? string.Join("\n", h.Uyarilar) : null;
             var id = K("personel_hakedis", k);
-            if (p == ayse && Fb.Yonetici(app)) D("personel_hakedis", id, "durum", "onaylandi");
+            if (p != ayse || !Fb.Yonetici(app)) continue;
+            D("personel_hakedis", id, "durum", "onaylandi");
+            K("kasa_hareket", R("tarih", Tr.AyBasi(), "tur", "personel_odeme", "personel_id", p, "personel_hakedis_id", id,
+                "tutar", app.Bul("personel_hakedis", id)!.Ondalik("odenecek"), "odeme_sekli", "havale_eft"));
         }
     }
 }
