@@ -500,12 +500,7 @@ public static class Fb
     }
 
     /// <summary>İrsaliyenin iş emrini (ve taşındıysa eskisini) yeniler.</summary>
-    public static void IrsaliyeYenile(Uygulama app, Kayit k, Kayit? eski)
-    {
-        IsEmriYenile(app, k.TamVeyaNull("is_emri_id"));
-        if (eski is not null && eski.TamVeyaNull("is_emri_id") != k.TamVeyaNull("is_emri_id"))
-            IsEmriYenile(app, eski.TamVeyaNull("is_emri_id"));
-    }
+    public static void IrsaliyeYenile(Uygulama app, Kayit k, Kayit? eski) => IsEmirleriniYenile(app, k, eski);
 
     /// <summary>Kalite kontrol kaydı: iş emri zorunlu, adetler eksi olamaz.</summary>
     public static void KkOnce(Kayit k, Kayit? eski, Uygulama app)
@@ -647,7 +642,8 @@ public static class Fb
     /// <summary>Bağlı mutabakat(lar)ın tahsil edilen / kalan tutarı (onaylı ve kalanı bitmişse "ödendi") ve bağlı hakedişin ödeneni.</summary>
     public static void KasaSonra(Kayit k, Kayit? eski, Uygulama app)
     {
-        foreach (var mid in new[] { k.Tam("mutabakat_id"), eski?.Tam("mutabakat_id") ?? 0 }.Where(x => x > 0).Distinct())
+        IEnumerable<long> Bagli(string alan) => new[] { k.Tam(alan), eski?.Tam(alan) ?? 0 }.Where(x => x > 0).Distinct();
+        foreach (var mid in Bagli("mutabakat_id"))
         {
             if (app.Bul("mutabakat", mid) is not { } m) continue;
             var tahsil = Yuvarla(Cevir.Ondalik(app.Db.Deger("SELECT COALESCE(SUM(`tutar`), 0) FROM `kasa_hareket` WHERE `mutabakat_id` = ?", mid)), 2);
@@ -658,7 +654,7 @@ public static class Fb
             app.Db.Guncelle("mutabakat", g, mid);
         }
         // Personel ücret ödemesi: bağlı hakedişin ödenen / kalan tutarı.
-        foreach (var hid in new[] { k.Tam("personel_hakedis_id"), eski?.Tam("personel_hakedis_id") ?? 0 }.Where(x => x > 0).Distinct())
+        foreach (var hid in Bagli("personel_hakedis_id"))
         {
             if (app.Bul("personel_hakedis", hid) is not { } h) continue;
             var odenen = Cevir.Ondalik(app.Db.Deger("SELECT COALESCE(SUM(`tutar`), 0) FROM `kasa_hareket` WHERE `personel_hakedis_id` = ?", hid));

@@ -180,7 +180,7 @@ public static class FbDemo
             var h = Fb.HakedisHesapla(app, app.Bul("personel", p)!, donem);
             var k = h.Veri;
             k.Remove("odenecek");
-            k["personel_id"] = p; k["donem"] = donem; k["durum"] = "taslak";
+            k["durum"] = "taslak";
             k["uyarilar"] = h.Uyarilar.Count > 0 ? string.Join("\n", h.Uyarilar) : null;
             var id = K("personel_hakedis", k);
             if (p != ayse || !Fb.Yonetici(app)) continue;

@@ -7,7 +7,7 @@ using CY.Veri;
 
 namespace CY.Belge;
 
-public enum Hiza { Sol, Orta, Sag }
+public enum Hiza { Sol, Orta }
 
 public sealed record Imza(string Baslik, string? Ad = null, string? Alt = null);
 
@@ -18,8 +18,7 @@ public static class BelgeBicim
     private static readonly Regex Ham = new(@"&(?!#?\w+;)|<|>");
 
     /// <summary>User text made literal: no markup, no HTML (entities pass the markup step unchanged).</summary>
-    public static string Kacis(string s) =>
-        new StringBuilder(s).Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("*", "&#42;").ToString();
+    public static string Kacis(string s) => Tr.H(s).Replace("*", "&#42;");
 
     /// <summary>Markup to HTML: a stray &lt; &gt; &amp; is escaped, entities are kept.</summary>
     internal static string Html(string? s) =>
@@ -60,7 +59,7 @@ public sealed class BelgeYazici
           .Append(svg).Append("</div>");
 
     public void Paragraf(string metin, Hiza hiza = Hiza.Sol, bool kucuk = false) =>
-        _h.Append("<p style=\"text-align:").Append(hiza switch { Hiza.Orta => "center", Hiza.Sag => "right", _ => "left" })
+        _h.Append("<p style=\"text-align:").Append(hiza == Hiza.Orta ? "center" : "left")
           .Append(kucuk ? "\" class=\"kucuk\">" : "\">").Append(M(metin)).Append("</p>");
 
     public void Kutu(string baslik, Action<BelgeYazici> icerik) =>
@@ -139,7 +138,9 @@ public static class Belgeler
         + ".imzalar{display:flex;gap:12mm;margin-top:14mm}.imzalar>div{flex:1;text-align:center}.cizgi{border-bottom:1px solid #111;height:14mm;margin-bottom:3px}";
 
     /// <summary>The document <paramref name="kod"/> of record <paramref name="tablo"/> #<paramref name="id"/> as one HTML page.</summary>
-    public static string Html(Uygulama app, string tablo, long id, string kod)
+    public static string Html(Uygulama app, string tablo, long id, string kod) => Sayfa(app, tablo, id, kod).Html;
+
+    private static (string Html, string No) Sayfa(Uygulama app, string tablo, long id, string kod)
     {
         var t = app.Tablo(tablo);
         string baslik = t.Belgeler.TryGetValue(kod, out var b) ? b : kod;
@@ -150,19 +151,18 @@ public static class Belgeler
         var w = new BelgeYazici();
         yaz(w, k, app);
         string no = BelgeBicim.Kacis(k.Metin(t.NoAlan)), ad = BelgeBicim.Kacis(baslik);
-        return "<!DOCTYPE html><html lang=\"tr\"><head><meta charset=\"utf-8\"><title>" + ad + " " + no + "</title><style>" + Stil
+        return ("<!DOCTYPE html><html lang=\"tr\"><head><meta charset=\"utf-8\"><title>" + ad + " " + no + "</title><style>" + Stil
             + "</style></head><body><button class=\"yazdir\" onclick=\"print()\">Yazdır</button><header><div class=\"firma\">"
             + BelgeBicim.Kacis(app.Ayar("firma_adi", "")) + "</div><div class=\"belge\"><b>" + ad + "</b><br>" + no + "</div></header>"
-            + w.Govde + "</body></html>";
+            + w.Govde + "</body></html>", k.MetinVeyaNull(t.NoAlan) ?? id.ToString(CultureInfo.InvariantCulture));
     }
 
     /// <summary>Writes <see cref="Html"/> to a file under the temp folder and returns its path.</summary>
     public static string Kaydet(Uygulama app, string tablo, long id, string kod)
     {
-        string html = Html(app, tablo, id, kod);
+        var (html, no) = Sayfa(app, tablo, id, kod);
         var klasor = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "FasonBant-belgeler")).FullName;
-        string ad = string.Concat((kod + "-" + (app.Bul(tablo, id)?.Metin(app.Tablo(tablo).NoAlan) ?? id.ToString()))
-            .Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
+        string ad = string.Concat((kod + "-" + no).Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
         var yol = Path.Combine(klasor, ad + ".html");
         File.WriteAllText(yol, html);
         return yol;

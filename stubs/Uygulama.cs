@@ -363,8 +363,7 @@ public sealed class Uygulama
                 if (a != "id") k[a] = v;
             if (eski is null)
             {
-                foreach (var a in t.Alanlar.Values)
-                    if (Cevir.Bos(k[a.Ad]) && a.Varsayilan is not null) k[a.Ad] = a.Varsayilan;
+                SemaVarsayilanlari(t, k);
                 foreach (var (vt, alan, deger) in Davranis.Varsayilanlar)
                     if (vt == tablo && Cevir.Bos(k[alan])) k[alan] = deger(this);
             }
@@ -406,6 +405,12 @@ public sealed class Uygulama
         return sonuc;
     }
 
+    private static void SemaVarsayilanlari(SemaTablo t, Kayit k)
+    {
+        foreach (var a in t.Alanlar.Values)
+            if (Cevir.Bos(k[a.Ad]) && a.Varsayilan is not null) k[a.Ad] = a.Varsayilan;
+    }
+
     private void KalemleriYaz(SemaTablo kt, long ustId, List<Kayit> satirlar, string simdi)
     {
         var kalan = Db.Satirlar($"SELECT `id` FROM `{kt.Ad}` WHERE `{kt.Bag}` = ?", ustId).Select(r => r.Id).ToHashSet();
@@ -421,8 +426,7 @@ public sealed class Uygulama
                 Db.Guncelle(kt.Ad, yaz, sid);
             else
             {
-                foreach (var a in kt.Alanlar.Values)
-                    if (Cevir.Bos(yaz[a.Ad]) && a.Varsayilan is not null) yaz[a.Ad] = a.Varsayilan;
+                SemaVarsayilanlari(kt, yaz);
                 yaz["olusturma"] = simdi;
                 sid = Db.Ekle(kt.Ad, yaz);
             }

@@ -72,8 +72,7 @@ public class BelgeTestleri
     [Fact]
     public void MutabakatEkstresi_matrah_kdv_tevkifat_odenecek_ve_yaziyla()
     {
-        var app = Ortam.Yeni();
-        var cari = app.Kaydet("cari", new Kayit { ["unvan"] = "Ak & Kara <Tekstil>", ["tur"] = "ana_firma", ["tevkifat_uygulanir"] = 1 }, null, null, S);
+        var (app, cari, _) = IsEmri();
         // 100 × 20 = 2.000 matrah, KDV %20 = 400, %70 tevkifat 280, ödenecek 2.120.
         var id = app.Kaydet("mutabakat", new Kayit { ["cari_id"] = cari, ["yon"] = "alacak", ["donem_bas"] = Tr.AyBasi(), ["donem_bit"] = Tr.Bugun() },
             null, new[] { new Kayit { ["aciklama"] = "Sevk", ["sevk_adet"] = 100, ["birim_fiyat"] = 20 } }, S);

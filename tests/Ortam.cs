@@ -14,6 +14,8 @@ public static class Ortam
         return d;
     }
 
-    public static Uygulama Yeni(string rol = "yonetici") =>
-        new(Path.Combine(Path.GetTempPath(), "fb-test-" + Guid.NewGuid().ToString("N") + ".db"), Kayitlar(), rol);
+    /// <summary>A new temporary database file.</summary>
+    public static string Yol() => Path.Combine(Path.GetTempPath(), "fb-test-" + Guid.NewGuid().ToString("N") + ".db");
+
+    public static Uygulama Yeni(string rol = "yonetici") => new(Yol(), Kayitlar(), rol);
 }

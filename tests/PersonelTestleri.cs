@@ -1,4 +1,3 @@
-using System.IO;
 using CY.Veri;
 using FasonBant;
 using Xunit;
@@ -14,7 +13,7 @@ public class PersonelTestleri
     /// <summary>Aynı veritabanında yönetici ve "uretim" rolünde iki uygulama.</summary>
     private static (Uygulama Yon, Uygulama Ur) IkiRol()
     {
-        var yol = Path.Combine(Path.GetTempPath(), "fb-test-" + Guid.NewGuid().ToString("N") + ".db");
+        var yol = Ortam.Yol();
         return (new Uygulama(yol, Ortam.Kayitlar()), new Uygulama(yol, Ortam.Kayitlar(), "uretim"));
     }
 
