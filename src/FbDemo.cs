@@ -162,18 +162,21 @@ public static class FbDemo
         K("kasa_hareket", R("tarih", G(-1), "tur", "gider", "tutar", 850, "odeme_sekli", "nakit"));
 
         // ---------- Puantaj ----------
+        // Önceki ayın iki günü (−34, −33) ayın ilk günlerinde iki ay geriye düşer: dönemin içine kaydırılır.
+        var donem = Fb.OncekiDonem();
+        var kaydir = Math.Max(0, (Cevir.Tarih(Fb.DonemAralik(donem).Bas)!.Value - Saat.Bugun.AddDays(-34)).Days);
         foreach (var g in new[] { -34, -33, -3, -2, -1 })
             foreach (var p in new[] { ayse, fatma, mehmet, ahmad, elif, zeynep }.Where(p => p != zeynep || g > -20))
             {
                 var durum = p != elif || g < -2 ? "geldi" : g == -2 ? "gelmedi" : "raporlu";
                 var cikis = p == fatma && g is -1 or -33 ? "19:00" : p == ayse && g == -2 ? "18:30" : "16:30";
+                var tarih = G(g < -20 ? g + kaydir : g);
                 K("puantaj", durum == "geldi"
-                    ? R("tarih", G(g), "personel_id", p, "durum", durum, "giris_saati", "08:00", "cikis_saati", cikis, "mola_dk", 60)
-                    : R("tarih", G(g), "personel_id", p, "durum", durum));
+                    ? R("tarih", tarih, "personel_id", p, "durum", durum, "giris_saati", "08:00", "cikis_saati", cikis, "mola_dk", 60)
+                    : R("tarih", tarih, "personel_id", p, "durum", durum));
             }
 
         // ---------- Hakediş (önceki dönem): biri onaylı ve ödenmiş, biri taslak (avans düşülür) ----------
-        var donem = Fb.OncekiDonem();
         K("kasa_hareket", R("tarih", Tr.TarihEkle(Fb.DonemAralik(donem).Bas, 14), "tur", "avans", "personel_id", fatma, "tutar", 2000, "odeme_sekli", "nakit"));
         foreach (var p in new[] { ayse, fatma })
         {

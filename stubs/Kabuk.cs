@@ -170,7 +170,7 @@ internal static class Kabuk
 
     private static UIElement Oge(object? o) => o as UIElement ?? Ui.Yazi(Cevir.Metin(o));
 
-    private static string Ad(string kod) => char.ToUpperInvariant(kod[0]) + kod[1..].Replace('-', ' ').Replace('_', ' ');
+    private static string Ad(string kod) => App.Basliklar.TryGetValue(kod, out var b) ? b : char.ToUpperInvariant(kod[0]) + kod[1..].Replace('-', ' ').Replace('_', ' ');
 
     /// <summary>A screen: title, subtitle and actions above the body.</summary>
     private static UIElement Ekran(string baslik, string? alt, IEnumerable<UIElement>? aksiyonlar, params UIElement[] govde)
@@ -229,7 +229,7 @@ internal static class Kabuk
         var kayitlar = App.Listele(tablo, kosul, "`id` DESC", 500);
         var alanlar = t.Alanlar.Values.Where(a => a.Tip != "uzun").ToList();
         var sanal = d.Sanallar.Where(s => s.Tablo == tablo).ToList();
-        var sut = alanlar.Select(a => new TabloSutunu(a.Etiket, a.Tip is "tam" or "ondalik")).Concat(sanal.Select(s => new TabloSutunu(Ad(s.Alan)))).ToList();
+        var sut = alanlar.Select(a => new TabloSutunu(a.Etiket, a.Tip is "tam" or "ondalik")).Concat(sanal.Select(s => new TabloSutunu(t.Sanal.GetValueOrDefault(s.Alan) ?? Ad(s.Alan)))).ToList();
         var satirlar = kayitlar.Select(k => alanlar.Select(a => Hucre(k, a)).Concat(sanal.Select(s => Bicim(s.Hesap(k, App)))).ToArray()).ToList();
         d.SatirRenkleri.TryGetValue(tablo, out var renk);
         var tb = Ui.TabloCiz(sut, satirlar!, null, i => Gezgin.Ac(tablo, kayitlar[i].Id), "Kayıt yok.", false, false,
@@ -266,7 +266,7 @@ internal static class Kabuk
                 Gezgin.Liste(tablo);
         }));
         var alanlar = t.Alanlar.Values.Select(a => (a.Etiket, Hucre(k, a) ?? "—"))
-            .Concat(d.Sanallar.Where(s => s.Tablo == tablo).Select(s => (Ad(s.Alan), Bicim(s.Hesap(k, App)) ?? "—")));
+            .Concat(d.Sanallar.Where(s => s.Tablo == tablo).Select(s => (t.Sanal.GetValueOrDefault(s.Alan) ?? Ad(s.Alan), Bicim(s.Hesap(k, App)) ?? "—")));
         var govde = new List<UIElement> { Ui.Kart(Ui.TanimListesi(alanlar.ToArray())) };
         if (t.Kalem != null)
         {

@@ -298,7 +298,7 @@ public static class Ui
                 if (e is FrameworkElement f)
                 {
                     if (f.Margin == default) f.Margin = new Thickness(8, 6, 8, 6);
-                    if (s[i].Sag && h is not UIElement) f.HorizontalAlignment = HorizontalAlignment.Right;
+                    if (s[i].Sag) f.HorizontalAlignment = HorizontalAlignment.Right;
                     f.VerticalAlignment = VerticalAlignment.Center;
                 }
                 if (e != null) Ekle(e, r, i);

@@ -33,6 +33,8 @@ public sealed class SemaTablo
     public string? Bag;
     public OrderedDictionary<string, SemaAlan> Alanlar = new();
     public OrderedDictionary<string, string> Belgeler = new();
+    /// <summary>Registered virtual column → its label.</summary>
+    public OrderedDictionary<string, string> Sanal = new();
     public List<(string Ad, string Sayfa)> Islemler = new();
 }
 
@@ -55,6 +57,9 @@ public sealed class Veritabani
     {
         _baglanti = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = yol }.ToString());
         _baglanti.Open();
+        // Text columns sort the Turkish way (Ali, Çetin, İsmail, Ömer, Şule, Zeynep); only the same text is equal.
+        var tr = CultureInfo.GetCultureInfo("tr-TR").CompareInfo;
+        _baglanti.CreateCollation("TR", (a, b) => tr.Compare(a, b) is var c && c != 0 ? c : string.CompareOrdinal(a, b));
     }
 
     private SqliteCommand Komut(string sql, object?[] p)
@@ -183,7 +188,7 @@ public sealed class Uygulama
         Davranis = davranis;
         Kimlik = new Kimlik(rol);
         Db = new Veritabani(dbYolu);
-        Sema = SemaOku();
+        Sema = SemaOku(Basliklar);
         TablolariKur();
     }
 
@@ -191,6 +196,8 @@ public sealed class Uygulama
     public Kimlik Kimlik { get; }
     public Davranis Davranis { get; }
     public OrderedDictionary<string, SemaTablo> Sema { get; }
+    /// <summary>Page and report code → its title.</summary>
+    public Dictionary<string, string> Basliklar { get; } = new();
 
     /// <summary>Notices (kind, message) the user is told of; the window shows them.</summary>
     public event Action<string, string>? Bildirim;
@@ -201,11 +208,14 @@ public sealed class Uygulama
     public SemaTablo Tablo(string tablo) =>
         Sema.TryGetValue(tablo, out var t) ? t : throw new Hata("Tanımsız tablo: " + tablo);
 
-    private static OrderedDictionary<string, SemaTablo> SemaOku()
+    private static OrderedDictionary<string, SemaTablo> SemaOku(Dictionary<string, string> basliklar)
     {
         using var akis = Assembly.GetExecutingAssembly().GetManifestResourceStream("sema.json")
                          ?? throw new InvalidOperationException("sema.json bulunamadı.");
         using var belge = JsonDocument.Parse(akis);
+        foreach (var kume in new[] { "sayfalar", "raporlar" })
+            if (belge.RootElement.TryGetProperty(kume, out var b))
+                foreach (var x in b.EnumerateObject()) basliklar[x.Name] = x.Value.GetString() ?? x.Name;
         var sema = new OrderedDictionary<string, SemaTablo>();
         foreach (var t in belge.RootElement.GetProperty("tablolar").EnumerateObject())
         {
@@ -233,6 +243,8 @@ public sealed class Uygulama
             }
             if (v.TryGetProperty("belgeler", out var bel))
                 foreach (var b in bel.EnumerateObject()) tablo.Belgeler[b.Name] = b.Value.GetString() ?? b.Name;
+            if (v.TryGetProperty("sanal", out var san))
+                foreach (var x in san.EnumerateObject()) tablo.Sanal[x.Name] = x.Value.GetString() ?? x.Name;
             if (v.TryGetProperty("islemler", out var isl))
                 foreach (var i in isl.EnumerateArray()) tablo.Islemler.Add((S(i, "ad") ?? "", S(i, "sayfa") ?? ""));
             sema[t.Name] = tablo;
@@ -254,6 +266,7 @@ public sealed class Uygulama
             {
                 "tam" or "bayrak" or "ref" => "INTEGER",
                 "ondalik" => "REAL",
+                "metin" => "TEXT COLLATE TR",
                 _ => "TEXT",
             });
             Db.Calistir($"CREATE TABLE IF NOT EXISTS `{t.Ad}` (`id` INTEGER PRIMARY KEY AUTOINCREMENT, {string.Join(", ", sutunlar)}, `olusturma` TEXT, `guncelleme` TEXT)");
@@ -320,7 +333,7 @@ public sealed class Uygulama
         var t = Tablo(tablo);
         if (t.Gorunum is null) return k.MetinVeyaNull(t.NoAlan) ?? "#" + id;
         var s = System.Text.RegularExpressions.Regex.Replace(t.Gorunum, @"\{(\w+)\}", m => k.Metin(m.Groups[1].Value));
-        return s.Trim(' ', '·', '.');
+        return s.Trim(' ', '·');
     }
 
     // ---------- Settings ----------
