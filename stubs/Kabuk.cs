@@ -332,11 +332,7 @@ internal static class Kabuk
     {
         var t = App.Tablo(tablo);
         var k = id is null ? new Kayit() : App.Bul(tablo, id.Value) ?? new Kayit();
-        if (id is null)
-        {
-            foreach (var a in t.Alanlar.Values) if (a.Varsayilan != null) k[a.Ad] = a.Varsayilan;
-            foreach (var (vt, alan, f) in App.Davranis.Varsayilanlar) if (vt == tablo) k[alan] = f(App);
-        }
+        if (id is null) App.Varsayilanlari(tablo, k);
         var okurlar = new List<(string, Func<object?>)>();
         var girdiler = new List<(UIElement, AlanGenisligi)>();
         foreach (var a in t.Alanlar.Values)

@@ -374,12 +374,7 @@ public sealed class Uygulama
             var k = eski?.Kopya() ?? new Kayit();
             foreach (var (a, v) in kayit)
                 if (a != "id") k[a] = v;
-            if (eski is null)
-            {
-                SemaVarsayilanlari(t, k);
-                foreach (var (vt, alan, deger) in Davranis.Varsayilanlar)
-                    if (vt == tablo && Cevir.Bos(k[alan])) k[alan] = deger(this);
-            }
+            if (eski is null) Varsayilanlari(tablo, k);
             var satirlar = kalemler?.Select(s => s.Kopya()).ToList();
             foreach (var (kt, kanca) in Davranis.KaydetOnceler)
                 if (kt == tablo) kanca(k, eski, this, satirlar);
@@ -416,6 +411,14 @@ public sealed class Uygulama
         if (secenek != KaydetSecenek.SessizSecenek)
             Bildir("basari", t.Tekil + " kaydedildi.");
         return sonuc;
+    }
+
+    /// <summary>A new record's defaults for the fields it lacks: the schema's, then the registered ones.</summary>
+    internal void Varsayilanlari(string tablo, Kayit k)
+    {
+        SemaVarsayilanlari(Tablo(tablo), k);
+        foreach (var (vt, alan, deger) in Davranis.Varsayilanlar)
+            if (vt == tablo && Cevir.Bos(k[alan])) k[alan] = deger(this);
     }
 
     private static void SemaVarsayilanlari(SemaTablo t, Kayit k)
