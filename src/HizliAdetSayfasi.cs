@@ -43,6 +43,10 @@ public static class HizliAdetSayfasi {
                 if (renk is not null) {
                     b.Parametreler["rb"] = Fb.Anahtar(renk, beden);
                     b.Parametreler["demet"] = dmt?.ToString(Inv);
+                } else {
+                    // A sheet barcode carries no colour/size or bundle: an earlier label's are cleared.
+                    b.Parametreler.Remove("rb");
+                    b.Parametreler.Remove("demet");
                 }
             }
         }
