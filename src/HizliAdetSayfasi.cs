@@ -21,28 +21,26 @@ public static class HizliAdetSayfasi {
     static long Sayi(string s) => Fb.Metin(s).SayisalMi() ? Fb.Metin(s).Tam() : 0;
 
     public static object? Ciz(Uygulama app, SayfaBaglami b) {
-        var acn = 1;
-        var app2 = app;
         var bugun = Tr.Bugun();
-        bool yazabilir = app2.Kimlik.Izin("uretim_fisi", "yaz"), yonetici = Fb.Yonetici(app2) || app2.Kimlik.Rol == "uretim";
+        bool yazabilir = app.Kimlik.Izin("uretim_fisi", "yaz"), yonetici = Fb.Yonetici(app) || app.Kimlik.Rol == "uretim";
 
         // --- 1) Barkod akışı: iş emri föyü / demet etiketi ---
         string okunan = Fb.Metin(b.Al("kod"));
         if (okunan.Length > 0) {
-            var (onay, renk, beden, dmt) = Fb.BarkodCoz(app2, okunan);
+            var (isEmri, renk, beden, demetNo) = Fb.BarkodCoz(app, okunan);
             // The code is removed so a later refresh does not decode it again. The chosen order
             // and colour/size are carried on in "id" and "rb" instead.
             b.Parametreler.Remove("kod");
-            if (onay is null) {
-                app2.Bildir("hata", $"«{okunan}» barkodu tanınmadı. İş emri föyündeki ya da demet etiketindeki barkodu okutun.");
+            if (isEmri is null) {
+                app.Bildir("hata", $"«{okunan}» barkodu tanınmadı. İş emri föyündeki ya da demet etiketindeki barkodu okutun.");
                 // With an unknown barcode the previous order selection is cleared too, so the
                 // screen falls back to the open order list.
                 b.Parametreler.Remove("id");
             } else {
-                b.Parametreler["id"] = onay.Id.ToString(Inv);
+                b.Parametreler["id"] = isEmri.Id.ToString(Inv);
                 if (renk is not null) {
                     b.Parametreler["rb"] = Fb.Anahtar(renk, beden);
-                    b.Parametreler["demet"] = dmt?.ToString(Inv);
+                    b.Parametreler["demet"] = demetNo?.ToString(Inv);
                 } else {
                     // A sheet barcode carries no colour/size or bundle: an earlier label's are cleared.
                     b.Parametreler.Remove("rb");
@@ -52,7 +50,7 @@ public static class HizliAdetSayfasi {
         }
 
         var id = Sayi(b.Al("id"));
-        var ie = id != 0 ? app2.Bul("is_emri", id) : null;
+        var ie = id != 0 ? app.Bul("is_emri", id) : null;
 
         // --- 2) Barkod satırı + iş emri seçimi ---
         var barkod = Ui.Metin(null, null, "İş emri ya da demet barkodu");
@@ -86,18 +84,16 @@ public static class HizliAdetSayfasi {
         // non-null, open order.
         if (ie is null || !Fb.AcikDurumlar.Contains(ie.Metin("durum"))) {
             if (ie is not null) {
-                app2.Bildir("uyari", $"{ie.Metin("no")} iş emri açık değil ({app2.Goster("is_emri", "durum", ie["durum"])}).");
+                app.Bildir("uyari", $"{ie.Metin("no")} iş emri açık değil ({app.Goster("is_emri", "durum", ie["durum"])}).");
             }
 
             // Bantta çalışılabilecek açık iş emirleri (termine göre, en çok 60)
             var liste = new List<UIElement>();
-            // The same statuses are listed here as the work stages on the line; at most 60 orders
-            // are shown, earliest due date first.
-            foreach (var x in app2.Listele("is_emri", new Kosul { ["durum"] = new[] { "kesimde", "dikimde", "utu_paket", "kismi_sevk" } }, "termin_tarihi ASC", 60)) {
+            foreach (var x in app.Listele("is_emri", new Kosul { ["durum"] = new[] { "kesimde", "dikimde", "utu_paket", "kismi_sevk" } }, "termin_tarihi ASC", 60)) {
                 var kart = Ui.Kart(Ui.Dikey(3,
                     Ui.Yazi(x.Metin("no"), false, 15, true),
-                    Ui.Yazi(app2.GorunumAdi("model_karti", x.Tam("model_karti_id")), false, 13),
-                    Ui.Yazi((!x["bant_id"].Bos() ? app2.GorunumAdi("bant", x.Tam("bant_id")) + " · " : "") + "Termin " + x["termin_tarihi"].TarihBicim(), true, 12),
+                    Ui.Yazi(app.GorunumAdi("model_karti", x.Tam("model_karti_id")), false, 13),
+                    Ui.Yazi((!x["bant_id"].Bos() ? app.GorunumAdi("bant", x.Tam("bant_id")) + " · " : "") + "Termin " + x["termin_tarihi"].TarihBicim(), true, 12),
                     Ui.Yazi("Çıkış " + x["uretilen_toplam"].SayiBicim(0) + " / " + (Math.Max(x.Tam("kesilen_toplam"), x.Tam("gelen_toplam")) is var top && top != 0 ? top : x.Tam("toplam_adet")).SayiBicim(0), true, 12)),
                     null, null, null, new Thickness(16, 12, 16, 12));
                 Ui.Tiklanabilir(kart, () => {
@@ -111,18 +107,18 @@ public static class HizliAdetSayfasi {
             }
             return new SayfaIcerigi(Ui.Dikey(16, barkodKart,
                 Ui.UstBaslik("Bantta çalışılan iş emirleri"),
-                liste.Count == 0 ? (UIElement)Ui.Bos("Bantta çalışılabilecek iş emri yok (önce kesim föyü ya da kesimli parça girişi yapılmalı).", "fabrika") : Ui.Izgara(liste, 3, 12, 220)), null) { AltBaslik = "Barkod okutun ya da iş emrini seçin" };
+                liste.Count == 0 ? Ui.Bos("Bantta çalışılabilecek iş emri yok (önce kesim föyü ya da kesimli parça girişi yapılmalı).", "fabrika") : Ui.Izgara(liste, 3, 12, 220)), null) { AltBaslik = "Barkod okutun ya da iş emrini seçin" };
         }
 
-        var model = app2.Bul("model_karti", ie.Tam("model_karti_id"));
-        var kal = app2.Kalemler("model_karti", ie.Tam("model_karti_id"));
-        var opById = kal.ToDictionary(o => o.Id);
-        var reb = app2.Kalemler("is_emri", id);
+        var model = app.Bul("model_karti", ie.Tam("model_karti_id"));
+        var operasyonlar = app.Kalemler("model_karti", ie.Tam("model_karti_id"));
+        var opById = operasyonlar.ToDictionary(o => o.Id);
+        var kalemler = app.Kalemler("is_emri", id);
         var rbKalem = new OrderedDictionary<string, Kayit>();
-        foreach (var k in reb) {
+        foreach (var k in kalemler) {
             rbKalem[Fb.Anahtar(k["renk"], k["beden"])] = k;
         }
-        var bant = !ie["bant_id"].Bos() ? app2.Bul("bant", ie.Tam("bant_id")) : null;
+        var bant = !ie["bant_id"].Bos() ? app.Bul("bant", ie.Tam("bant_id")) : null;
         var p = Sayi(b.Al("personel"));
         var op = Sayi(b.Al("op"));
         var rb = Fb.Metin(b.Al("rb"));
@@ -130,65 +126,65 @@ public static class HizliAdetSayfasi {
         var secDilim = Fb.Metin(b.Al("dilim"));
         // A slot coming from the parameters that is not in the fixed list is replaced with the
         // current slot.
-        if (Dilimler.All(d => d.D != secDilim)) {
+        if (Dilimler.All(d => d.Anahtar != secDilim)) {
             secDilim = Fb.SaatDilimiSimdi();
         }
 
         // --- 3) Seçimler ---
         var perBant = new List<SecimOgesi>();
         var perDiger = new List<SecimOgesi>();
-        foreach (var z in app2.Listele("personel", new Kosul { ["durum"] = new[] { "aktif", "deneme" } }, "ad_soyad ASC", 500)) {
-            var et = z.Metin("ad_soyad") + (!z["gorev"].Bos() ? " · " + app2.Goster("personel", "gorev", z["gorev"]) : "");
+        foreach (var z in app.Listele("personel", new Kosul { ["durum"] = new[] { "aktif", "deneme" } }, "ad_soyad ASC", 500)) {
+            var et = z.Metin("ad_soyad") + (!z["gorev"].Bos() ? " · " + app.Goster("personel", "gorev", z["gorev"]) : "");
             (bant is not null && z.Tam("bant_id") == bant.Id ? perBant : perDiger).Add(new SecimOgesi(z.Id.ToString(Inv), et));
         }
         var personelSecim = Ui.Secim("Personel", perBant.Concat(perDiger), p != 0 ? p.ToString(Inv) : null, "Personel seçin", true);
-        var opSecim = Ui.Secim("Operasyon", kal.Select(o => new SecimOgesi(o.Id.ToString(Inv), o.Metin("sira") + ". " + o.Metin("operasyon_adi") + " · " + o["smv_dk"].SayiKisa(2) + " dk" + (o.Tam("son_operasyon") == 1 ? " · bant çıkışı" : ""))), op != 0 ? op.ToString(Inv) : null, "Operasyon seçin", true);
+        var opSecim = Ui.Secim("Operasyon", operasyonlar.Select(o => new SecimOgesi(o.Id.ToString(Inv), o.Metin("sira") + ". " + o.Metin("operasyon_adi") + " · " + o["smv_dk"].SayiKisa(2) + " dk" + (o.Tam("son_operasyon") == 1 ? " · bant çıkışı" : ""))), op != 0 ? op.ToString(Inv) : null, "Operasyon seçin", true);
         // An empty key means the entry is saved without colour/size, and the lines' colour and
         // size stay null.
         var rbSecim = Ui.Secim("Renk / beden", rbKalem.Select(kv => new SecimOgesi(kv.Key, kv.Value.Metin("renk") + " / " + kv.Value.Metin("beden") + " (kesilen " + Fb.Kaynak(kv.Value) + ", çıkış " + kv.Value.Tam("uretilen_adet") + ")")), rb.Length > 0 ? rb : null, "— (renk-beden ayırmadan)");
-        var adet = Ui.Sayi("Adet", null, 0, null, true, null, null, acn);
+        var adet = Ui.Sayi("Adet", null, 0, null, true, null, null, 1m);
         adet.SabitBasamak = false;
         adet.Width = 120;
-        var hizliKutuSuratdayKareleme = Ui.Yatay(6, adet,
-            Oa(1, "+1"), Oa(5, "+5"), Oa(10, "+10"), Oa(0, "Sıfırla"));
-        foreach (var h in hizliKutuSuratdayKareleme.Children.OfType<Button>()) {
+        var adetPaneli = Ui.Yatay(6, adet,
+            AdetButonu(1, "+1"), AdetButonu(5, "+5"), AdetButonu(10, "+10"), AdetButonu(0, "Sıfırla"));
+        foreach (var h in adetPaneli.Children.OfType<Button>()) {
             h.VerticalAlignment = VerticalAlignment.Bottom; // tam yükseklikte gerilip formu esnetmesin
         }
         var tamir = Ui.Sayi("Tamir", null, 0, null, false, null, null, 0m);
         // Zero is treated as "no bundle", so the box starts empty.
-        var demetG = Ui.Sayi("Demet no", demet != 0 ? demet : null, 0, null, false, null, null, acn);
-        var dilimSecim = Ui.Secim("Saat dilimi", Dilimler.Select(d => new SecimOgesi(d.D, d.E)), secDilim);
+        var demetG = Ui.Sayi("Demet no", demet != 0 ? demet : null, 0, null, false, null, null, 1m);
+        var dilimSecim = Ui.Secim("Saat dilimi", Dilimler.Select(d => new SecimOgesi(d.Anahtar, d.Etiket)), secDilim);
         SecimAlani? bantSecim = null;
         // The line choice appears only when the order has no line. Otherwise saves always go to
         // the order's own line.
         if (ie["bant_id"].Bos()) {
-            bantSecim = Ui.Secim("Bant", app2.Listele("bant", new Kosul { ["aktif"] = 1 }, "kod ASC").Select(x => new SecimOgesi(x.Id.ToString(Inv), x.Metin("kod") + " " + x.Metin("ad"))), null, "Bant seçin", true);
+            bantSecim = Ui.Secim("Bant", app.Listele("bant", new Kosul { ["aktif"] = 1 }, "kod ASC").Select(x => new SecimOgesi(x.Id.ToString(Inv), x.Metin("kod") + " " + x.Metin("ad"))), null, "Bant seçin", true);
         }
 
         // --- 4) Günün hedef-gerçek durumu ---
-        var fisler = app2.Listele("uretim_fisi", new Kosul { ["tarih"] = bugun, ["is_emri_id"] = id }, "id ASC", 50);
+        var fisler = app.Listele("uretim_fisi", new Kosul { ["tarih"] = bugun, ["is_emri_id"] = id }, "id ASC", 50);
         var islenen = fisler.Sum(f => f.Tam("cikis_adet"));
         // With no line there are no targets. The zeroed day makes the cards below show "—" and
         // stay neutral.
-        var o = bant is not null ? Fb.BantGunluk(app2, bant) : new Fb.BantGunu(0, 0m, 0, 0, null);
+        var gun = bant is not null ? Fb.BantGunluk(app, bant) : new Fb.BantGunu(0, 0m, 0, 0, null);
         // Hours of the shift since 08:00, less one hour for lunch once the clock passes 13:00,
         // clamped to 1–7.5. At 10:30 this is 2.5; before 09:00 and all day after 16:30 the floor
         // and ceiling take over, so the hourly rate is never divided by zero.
         var saat = Math.Max(1m, Math.Min(7.5m, (Saat.Simdi.Hour * 60 + Saat.Simdi.Minute - 480 - (Saat.Simdi.Hour >= 13 ? 60 : 0)) / 60m));
         // Actual hourly output is today's exit count divided by elapsed hours, e.g. 300 pieces at
         // 10:30 gives 300 / 2.5 = 120 per hour.
-        var gerceklesen = islenen > 0 ? (long)Fb.Yuvarla((decimal)islenen / saat, 0) : 0L;
+        var gerceklesen = islenen > 0 ? (long)Fb.Yuvarla(islenen / saat, 0) : 0L;
         var hedefVerim = bant?.Ondalik("hedef_verim_yuzde") ?? 70;
         var ozet = new UIElement[] {
             Ui.Istatistik("İş emri", ie.Metin("no"), "pano", "mavi", (model?.Metin("model_adi") ?? "") + " · termin " + ie["termin_tarihi"].TarihBicim()),
-            Ui.Istatistik("Bugün çıkış", islenen.SayiBicim(0), "fabrika", "yesil", o.GunlukHedef != 0 ? "Günlük hedef " + o.GunlukHedef.SayiBicim(0) : null),
-            Ui.Istatistik("Saatlik hedef / gerçek", (o.SaatlikHedef != 0 ? o.SaatlikHedef.ToString(Inv) : "—") + " / " + gerceklesen, "saat", o.SaatlikHedef != 0 && gerceklesen >= o.SaatlikHedef ? "yesil" : "turuncu", null),
-            Ui.Istatistik("Bant verimi (bugün)", "%" + o.Verim.SayiKisa(1), "artis", o.Verim >= hedefVerim ? "yesil" : "sari", bant is null ? "Bant atanmamış" : bant.Metin("kod") + " · " + bant.Tam("calisan_sayisi") + " kişi"),
+            Ui.Istatistik("Bugün çıkış", islenen.SayiBicim(0), "fabrika", "yesil", gun.GunlukHedef != 0 ? "Günlük hedef " + gun.GunlukHedef.SayiBicim(0) : null),
+            Ui.Istatistik("Saatlik hedef / gerçek", (gun.SaatlikHedef != 0 ? gun.SaatlikHedef.ToString(Inv) : "—") + " / " + gerceklesen, "saat", gun.SaatlikHedef != 0 && gerceklesen >= gun.SaatlikHedef ? "yesil" : "turuncu", null),
+            Ui.Istatistik("Bant verimi (bugün)", "%" + gun.Verim.SayiKisa(1), "artis", gun.Verim >= hedefVerim ? "yesil" : "sari", bant is null ? "Bant atanmamış" : bant.Metin("kod") + " · " + bant.Tam("calisan_sayisi") + " kişi"),
         };
 
         // --- 5) Adet giriş kartı ---
         var alanlar = new List<(UIElement, AlanGenisligi)> {
-            (personelSecim, AlanGenisligi.Yarim), (opSecim, AlanGenisligi.Yarim), (rbSecim, AlanGenisligi.Yarim), (hizliKutuSuratdayKareleme, AlanGenisligi.Yarim),
+            (personelSecim, AlanGenisligi.Yarim), (opSecim, AlanGenisligi.Yarim), (rbSecim, AlanGenisligi.Yarim), (adetPaneli, AlanGenisligi.Yarim),
             (tamir, AlanGenisligi.UcteBir), (demetG, AlanGenisligi.UcteBir), (dilimSecim, AlanGenisligi.UcteBir),
         };
         if (bantSecim is not null) {
@@ -201,24 +197,23 @@ public static class HizliAdetSayfasi {
         var anaPaket = Ui.Dikey(14, form, kaydet);
 
         // --- 6) Bugünkü girişler + operasyon ilerlemesi ---
-        var dilimEtiketi = Dilimler.ToDictionary(d => d.D, d => d.E);
+        var dilimEtiketi = Dilimler.ToDictionary(d => d.Anahtar, d => d.Etiket);
         var satirlar = new List<(object[] Veri, long Id)>();
         foreach (var fis in fisler) {
-            foreach (var k in app2.Kalemler("uretim_fisi", fis.Id)) {
+            foreach (var k in app.Kalemler("uretim_fisi", fis.Id)) {
                 opById.TryGetValue(k.Tam("model_operasyon_id"), out var opSatir);
                 UIElement opGorunum = opSatir is not null && opSatir.Tam("son_operasyon") == 1
                     ? Ui.Yatay(6, Ui.Yazi(opSatir.Metin("operasyon_adi"), false, 13), Ui.Rozet("çıkış", "yesil", true))
                     : Ui.Yazi(opSatir?.Metin("operasyon_adi") ?? "—", false, 13);
-                var rebMetin = (k.Metin("renk") + " / " + k.Metin("beden")).Trim([' ', '/']);
-                var fid = fis.Id;
+                var rbMetin = (k.Metin("renk") + " / " + k.Metin("beden")).Trim([' ', '/']);
                 satirlar.Add((new object[] {
                     dilimEtiketi.TryGetValue(fis.Metin("saat_dilimi"), out var v) ? v : fis.Metin("saat_dilimi"),
-                    app2.GorunumAdi("personel", k.Tam("personel_id")),
+                    app.GorunumAdi("personel", k.Tam("personel_id")),
                     opGorunum,
-                    rebMetin,
+                    rbMetin,
                     Ui.IkiSatir(k.Metin("adet"), k.Tam("tamir_adet") > 0 ? "tamir " + k.Tam("tamir_adet") : null),
                     yonetici ? Ui.Baglanti("Düzelt", () => {
-                        if (Gezgin.Duzenle("uretim_fisi", fid)) {
+                        if (Gezgin.Duzenle("uretim_fisi", fis.Id)) {
                             b.Yenile();
                         }
                     }) : null }, fis.Id));
@@ -228,43 +223,43 @@ public static class HizliAdetSayfasi {
         satirlar.Reverse();
         var girisler = Ui.Tablo(new[] { new TabloSutunu("Dilim"), new TabloSutunu("Personel", false, "1.4*"), new TabloSutunu("Operasyon", false, "1.6*"), new TabloSutunu("Renk / beden", false, "*"), new TabloSutunu("Adet", true), new TabloSutunu("") }, satirlar.Select(x => x.Veri), null, null, "Bugün bu iş emrine giriş yapılmadı.");
 
-        var kaynakTop = reb.Sum(Fb.Kaynak);
-        var opToplam = app2.Db.Satirlar("SELECT uk.`model_operasyon_id`, SUM(uk.`adet`) AS `adet` FROM `uretim_kalem` uk JOIN `uretim_fisi` uf ON uf.`id` = uk.`uretim_fisi_id` WHERE uf.`is_emri_id` = ? GROUP BY uk.`model_operasyon_id`", id).ToDictionary(r => r.Tam("model_operasyon_id"), r => r.Tam("adet"));
-        var opSatirlar = kal.Select(o2 => {
-            var ad = opToplam.TryGetValue(o2.Id, out var v2) ? v2 : 0L;
+        var kaynakTop = kalemler.Sum(Fb.Kaynak);
+        var opToplam = app.Db.Satirlar("SELECT uk.`model_operasyon_id`, SUM(uk.`adet`) AS `adet` FROM `uretim_kalem` uk JOIN `uretim_fisi` uf ON uf.`id` = uk.`uretim_fisi_id` WHERE uf.`is_emri_id` = ? GROUP BY uk.`model_operasyon_id`", id).ToDictionary(r => r.Tam("model_operasyon_id"), r => r.Tam("adet"));
+        var opSatirlar = operasyonlar.Select(o => {
+            var yapilan = opToplam.TryGetValue(o.Id, out var toplam) ? toplam : 0L;
             // Progress is pieces done for the operation as a share of the cut (source) total,
             // capped at 100 so extra or repaired pieces cannot overfill the bar. With no source
             // total it stays at 0, avoiding a divide by zero.
-            var oran = kaynakTop > 0 ? Math.Min(100, Fb.Yuvarla((decimal)ad / kaynakTop * 100, 0)) : 0m;
-            return new object[] { o2.Metin("sira") + ". " + o2.Metin("operasyon_adi"), o2["smv_dk"].SayiKisa(2), ad.SayiBicim(0) + " / " + kaynakTop.SayiBicim(0), FbArayuz.Cubuk(oran, null, "ana") };
+            var oran = kaynakTop > 0 ? Math.Min(100, Fb.Yuvarla((decimal)yapilan / kaynakTop * 100, 0)) : 0m;
+            return new object[] { o.Metin("sira") + ". " + o.Metin("operasyon_adi"), o["smv_dk"].SayiKisa(2), yapilan.SayiBicim(0) + " / " + kaynakTop.SayiBicim(0), FbArayuz.Cubuk(oran, null, "ana") };
         }).ToList();
 
-        var run = Ui.Tablo(new[] { new TabloSutunu("Operasyon", false, "2*"), new TabloSutunu("SMV", true), new TabloSutunu("Yapılan / kesilen", true), new TabloSutunu("", false, "*", 80) }, opSatirlar, null, null, "Modelde operasyon yok.");
+        var ilerleme = Ui.Tablo(new[] { new TabloSutunu("Operasyon", false, "2*"), new TabloSutunu("SMV", true), new TabloSutunu("Yapılan / kesilen", true), new TabloSutunu("", false, "*", 80) }, opSatirlar, null, null, "Modelde operasyon yok.");
         return new SayfaIcerigi(Ui.Dikey(16,
             barkodKart, Ui.DengeliIzgara(ozet, 4, 16, 220), Ui.Kart(anaPaket, "Adet girişi"),
-            Ui.Izgara([Ui.Kart(girisler, "Bugünkü girişler"), Ui.Kart(run, "Operasyon ilerlemesi")], 2, 16, 420)), "Bant adet girişi") { AltBaslik = ie.Metin("no") + " · " + (model?.Metin("model_adi") ?? "") + (bant is not null ? " · " + bant.Metin("kod") : ""), Aksiyonlar = { Ui.Buton("Başka iş emri", "hayalet", "geri", () => {
+            Ui.Izgara([Ui.Kart(girisler, "Bugünkü girişler"), Ui.Kart(ilerleme, "Operasyon ilerlemesi")], 2, 16, 420)), "Bant adet girişi") { AltBaslik = ie.Metin("no") + " · " + (model?.Metin("model_adi") ?? "") + (bant is not null ? " · " + bant.Metin("kod") : ""), Aksiyonlar = { Ui.Buton("Başka iş emri", "hayalet", "geri", () => {
             b.Parametreler.Clear();
             b.Yenile();
         }) } };
 
         // ---------------------------------------------------- yerel işlevler
-        System.Windows.Controls.Button Oa(long n, string et) => Ui.Buton(et, "ikincil", null, () => adet.Deger = n != 0 ? (adet.Deger ?? 0) + n : null);
+        Button AdetButonu(long n, string et) => Ui.Buton(et, "ikincil", null, () => adet.Deger = n != 0 ? (adet.Deger ?? 0) + n : null);
 
         void Kaydet() {
             if (!yazabilir) {
-                app2.Bildir("hata", "Üretim girişi yetkiniz yok.");
+                app.Bildir("hata", "Üretim girişi yetkiniz yok.");
                 return;
             }
-            var c = personelSecim.SeciliDeger.Tam();
-            var op2 = opSecim.SeciliDeger.Tam();
+            var personelId = personelSecim.SeciliDeger.Tam();
+            var opId = opSecim.SeciliDeger.Tam();
             var rbAnahtar = Fb.Metin(rbSecim.SeciliDeger);
             // The quantity is cut to a whole number; values of zero or below are rejected further
             // down.
             var adedi = (long)(adet.Deger ?? 0);
             // A negative repair count is stored as zero.
-            var acni = (long)Math.Max(0m, tamir.Deger ?? 0);
+            var tamirAdet = (long)Math.Max(0m, tamir.Deger ?? 0);
             // A bundle number is kept only when positive; otherwise it stays null.
-            var cernik = demetG.Deger is > 0m and var dg ? (long?)dg : null;
+            var demetNo = demetG.Deger is > 0m and var dg ? (long?)dg : null;
             var dilim = Fb.Metin(dilimSecim.SeciliDeger);
             // If no slot is chosen, the entry goes to the slot for the current time.
             if (dilim.Length == 0) {
@@ -273,63 +268,63 @@ public static class HizliAdetSayfasi {
             var bid = bantSecim is not null ? bantSecim.SeciliDeger.Tam() : ie.Tam("bant_id");
 
             // Seçimleri aktar — başarısız gönderim sonrası form yeniden çizilsin
-            b.Parametreler["personel"] = c != 0 ? c.ToString(Inv) : null;
-            b.Parametreler["op"] = op2 != 0 ? op2.ToString(Inv) : null;
+            b.Parametreler["personel"] = personelId != 0 ? personelId.ToString(Inv) : null;
+            b.Parametreler["op"] = opId != 0 ? opId.ToString(Inv) : null;
             b.Parametreler["rb"] = rbAnahtar.Length > 0 ? rbAnahtar : null;
             b.Parametreler["dilim"] = dilim;
 
             string? sorun = null;
             // The worker is looked up again because the record may have been removed since the
             // page was drawn.
-            if (c == 0 || app2.Bul("personel", c) is null) {
+            if (personelId == 0 || app.Bul("personel", personelId) is null) {
                 sorun = "Personel seçin.";
-            } else if (!opById.ContainsKey(op2)) {
+            } else if (!opById.ContainsKey(opId)) {
                 sorun = "Operasyon seçin.";
             } else if (adedi <= 0) {
                 sorun = "Adet girin (+1 / +5 / +10).";
             } else if (bid == 0) {
                 sorun = "İş emrine bant atanmamış; bant seçin.";
-            } else if (Dilimler.All(d => d.D != dilim)) {
+            } else if (Dilimler.All(d => d.Anahtar != dilim)) {
                 sorun = "Saat dilimi geçersiz.";
             } else if (rbAnahtar.Length > 0 && !rbKalem.ContainsKey(rbAnahtar)) {
                 sorun = "Renk / beden iş emrinde yok.";
             }
             if (sorun is not null) {
-                app2.Bildir("hata", sorun);
+                app.Bildir("hata", sorun);
                 return;
             }
             var k = rbAnahtar.Length > 0 ? rbKalem[rbAnahtar] : null;
-            var seciliOp = opById[op2];
+            var seciliOp = opById[opId];
             // Only one slip is kept per day, line, work order and time slot. A save in the same
             // slot adds to the latest such slip instead of opening a new one.
-            var fis = app2.Listele("uretim_fisi", new Kosul { ["tarih"] = bugun, ["bant_id"] = bid, ["is_emri_id"] = id, ["saat_dilimi"] = dilim }, "id DESC", 1).FirstOrDefault();
+            var fis = app.Listele("uretim_fisi", new Kosul { ["tarih"] = bugun, ["bant_id"] = bid, ["is_emri_id"] = id, ["saat_dilimi"] = dilim }, "id DESC", 1).FirstOrDefault();
             var satirlar = new List<Kayit>();
             if (fis is not null) {
                 // The existing lines are saved again together with the new one, so they must carry
                 // their id and every stored field. Without that, saving the slip would drop or
                 // duplicate earlier entries.
-                satirlar.AddRange(app2.Kalemler("uretim_fisi", fis.Id).Select(s => s.Sec(["id", "personel_id", "model_operasyon_id", "renk", "beden", "demet_no", "adet", "tamir_adet", "smv_dk", "birim_ucret"])));
+                satirlar.AddRange(app.Kalemler("uretim_fisi", fis.Id).Select(s => s.Sec(["id", "personel_id", "model_operasyon_id", "renk", "beden", "demet_no", "adet", "tamir_adet", "smv_dk", "birim_ucret"])));
             }
             // SMV and unit rate are copied from the operation at entry time, so later edits to the
             // model card do not change already recorded lines.
-            satirlar.Add(new Kayit { ["personel_id"] = c, ["model_operasyon_id"] = op2, ["renk"] = k?["renk"], ["beden"] = k?["beden"], ["demet_no"] = cernik, ["adet"] = adedi, ["tamir_adet"] = acni, ["smv_dk"] = seciliOp.Ondalik("smv_dk"), ["birim_ucret"] = seciliOp.Ondalik("birim_ucret") });
+            satirlar.Add(new Kayit { ["personel_id"] = personelId, ["model_operasyon_id"] = opId, ["renk"] = k?["renk"], ["beden"] = k?["beden"], ["demet_no"] = demetNo, ["adet"] = adedi, ["tamir_adet"] = tamirAdet, ["smv_dk"] = seciliOp.Ondalik("smv_dk"), ["birim_ucret"] = seciliOp.Ondalik("birim_ucret") });
 
-            if (!FbArayuz.Dene(app2, () => {
+            if (!FbArayuz.Dene(app, () => {
                 if (fis is not null) {
                     // Aynı gün, bant, iş emri ve dilimin fişi varsa yeni satır o fişe eklenir.
-                    app2.Kaydet("uretim_fisi", new Kayit(), fis.Id, satirlar, KaydetSecenek.SessizSecenek);
+                    app.Kaydet("uretim_fisi", new Kayit(), fis.Id, satirlar, KaydetSecenek.SessizSecenek);
                     return;
                 }
                 // The line's headcount is stored only when a new slip opens; zero is saved as
                 // null.
-                var v = app2.Bul("bant", bid)?.Tam("calisan_sayisi") ?? 0;
-                app2.Kaydet("uretim_fisi", new Kayit { ["tarih"] = bugun, ["saat_dilimi"] = dilim, ["bant_id"] = bid, ["is_emri_id"] = id, ["calisan_personel_sayisi"] = v != 0 ? (object)v : null }, null, satirlar, KaydetSecenek.SessizSecenek);
+                var v = app.Bul("bant", bid)?.Tam("calisan_sayisi") ?? 0;
+                app.Kaydet("uretim_fisi", new Kayit { ["tarih"] = bugun, ["saat_dilimi"] = dilim, ["bant_id"] = bid, ["is_emri_id"] = id, ["calisan_personel_sayisi"] = v != 0 ? (object)v : null }, null, satirlar, KaydetSecenek.SessizSecenek);
             })) {
                 // Dene returning false means the save failed; the page is not refreshed, so the
                 // form keeps what was typed.
                 return;
             }
-            app2.Bildir("basari", "+" + adedi + " adet kaydedildi: " + app2.GorunumAdi("personel", c) + " · " + seciliOp.Metin("operasyon_adi") + (k is not null ? " · " + k.Metin("renk") + " / " + k.Metin("beden") : "") + ".");
+            app.Bildir("basari", "+" + adedi + " adet kaydedildi: " + app.GorunumAdi("personel", personelId) + " · " + seciliOp.Metin("operasyon_adi") + (k is not null ? " · " + k.Metin("renk") + " / " + k.Metin("beden") : "") + ".");
             // Other open screens that show production slips are told to reload.
             KayitIslemleri.Duyur("uretim_fisi");
             b.Yenile();
@@ -341,5 +336,5 @@ public static class HizliAdetSayfasi {
     /// Slot keys are stored on the slip and the labels are only for display. Lunch is left out
     /// (12–13), the same gap the hour calculation subtracts.
     /// </summary>
-    static readonly (string D, string E)[] Dilimler = [("08-10", "08–10"), ("10-12", "10–12"), ("13-15", "13–15"), ("15-17", "15–17"), ("17-19", "17–19"), ("mesai", "Mesai")];
+    static readonly (string Anahtar, string Etiket)[] Dilimler = [("08-10", "08–10"), ("10-12", "10–12"), ("13-15", "13–15"), ("15-17", "15–17"), ("17-19", "17–19"), ("mesai", "Mesai")];
 }
