@@ -25,7 +25,7 @@ namespace FasonBant
                 ? new Kosul { ["yon"] = "giden", ["e_irsaliye_durum"] = "hazirlanacak" }
                 : new Kosul { ["id"] = irsaliyeId };
             var baslik = new[] { "İrsaliye no", "Düzenleme tarihi", "İrsaliye türü", "Alıcı ünvan", "VKN/TCKN", "Vergi dairesi", "Adres", "İlçe", "İl", "Sıra", "Mal / hizmet", "Renk", "Beden", "Miktar", "Birim", "Koli no", "Araç plakası", "Şoför", "Müşteri sipariş no" };
-            var satirlar = new List<System.Collections.Generic.IReadOnlyList<object>>();
+            var satirlar = new List<IReadOnlyList<object>>();
             foreach (var irs in app.Listele("irsaliye", kosul, "tarih ASC, id ASC", 1000))
             {
                 var cari = app.Bul("cari", irs.Tam("cari_id"));
@@ -37,8 +37,7 @@ namespace FasonBant
                     sira++;
                     string adi = k.Metin("kalem_turu") == "malzeme" ? k.Metin("malzeme_adi")
                         : ((model?.MetinVeyaNull("model_adi") ?? "Konfeksiyon ürünü") + " " + (model?.Metin("musteri_model_kodu") ?? string.Empty)).Trim();
-                    string tur;
-                    satirlar.Add(new object[] { irs.Metin("no"), Tr.TarihBicim(irs["tarih"]), Fb.IrsaliyeTurleri.TryGetValue(irs.Metin("tur"), out tur) ? tur : irs.Metin("tur"),
+                    satirlar.Add(new object[] { irs.Metin("no"), Tr.TarihBicim(irs["tarih"]), Fb.IrsaliyeTurleri.TryGetValue(irs.Metin("tur"), out var tur) ? tur : irs.Metin("tur"),
                         cari?.Metin("unvan"), cari?.Metin("vkn_tckn"), cari?.Metin("vergi_dairesi"), cari?.Metin("adres"), cari?.Metin("ilce"), cari?.Metin("il"),
                         sira, adi, k.Metin("renk"), k.Metin("beden"), k.Ondalik("miktar").ToString("0.00", System.Globalization.CultureInfo.GetCultureInfo("tr-TR")), k.MetinVeyaNull("birim") ?? "adet",
                         k.Metin("koli_no"), irs.Metin("arac_plaka"), irs.Metin("sofor"), emir?.Metin("musteri_siparis_no") });
@@ -69,17 +68,17 @@ namespace FasonBant
                 cariId != 0 ? cariId.ToString(Inv) : null, "Cari seçin"); cariSecim.Width = 320;
             var basG = Ui.Tarih(null, Fb.TarihCoz(bas)); basG.Width = 150;
             var bitG = Ui.Tarih(null, Fb.TarihCoz(bit)); bitG.Width = 150;
-            void git(long cc, string yy, string yyy)
-            { b.Parametreler.Clear(); if (cc != 0) b.Parametreler["cari"] = cc.ToString(Inv); b.Parametreler["bas"] = yy; b.Parametreler["bit"] = yyy; b.Yenile(); }
-            Action doldur = () =>
+            void Git(long seciliCari, string seciliBas, string seciliBit)
+            { b.Parametreler.Clear(); if (seciliCari != 0) b.Parametreler["cari"] = seciliCari.ToString(Inv); b.Parametreler["bas"] = seciliBas; b.Parametreler["bit"] = seciliBit; b.Yenile(); }
+            Action goster = () =>
             {
                 long c = Cevir.Tam(cariSecim.SeciliDeger);
-                string yb = basG.Deger.HasValue ? Fb.T(basG.Deger.Value) : bas, ybit = bitG.Deger.HasValue ? Fb.T(bitG.Deger.Value) : bit;
-                git(c, yb, ybit);
+                string yeniBas = basG.Deger.HasValue ? Fb.T(basG.Deger.Value) : bas, yeniBit = bitG.Deger.HasValue ? Fb.T(bitG.Deger.Value) : bit;
+                Git(c, yeniBas, yeniBit);
             };
             var donem = Ui.Yazi("Dönem", false, 13, true); donem.VerticalAlignment = System.Windows.VerticalAlignment.Center;
-            var gosterBtn = Ui.Buton("Göster", "ikincil", "filtre", doldur);
-            var filtre = new System.Windows.Controls.WrapPanel();
+            var gosterBtn = Ui.Buton("Göster", "ikincil", "filtre", goster);
+            var filtre = new WrapPanel();
             foreach (var o in new System.Windows.FrameworkElement[] { cariSecim, donem, basG, bitG, gosterBtn })
             { o.Margin = new System.Windows.Thickness(0, 4, 10, 4); filtre.Children.Add(o); }
 
@@ -97,21 +96,21 @@ namespace FasonBant
                     long adet = acik.Sum(i => i.Tam("toplam_adet"));
                     int karsiBelgesiEksik = app.Say("irsaliye", new Kosul { ["cari_id"] = c.Id, ["yon"] = "gelen", ["eslesme_durumu"] = "acik" });
                     // Cari ile ilişkilendirilmiş açık işlerde atölyede kalan toplamı (negatifler sayılmaz)
-                    long atelyede = 0;
-                    string caH = c.Metin("tur") == "fasoncu" ? "fasoncu_id" : "cari_id";
-                    foreach (var e in app.Listele("is_emri", new Kosul { [caH] = c.Id, ["durum"] = Fb.AcikDurumlar }, "id ASC", 200))
-                        atelyede += app.Kalemler("is_emri", e.Id).Sum(k => Math.Max(0, Fb.AtolyedeKalan(k)));
-                    int tasliklar = app.Say("mutabakat", new Kosul { ["cari_id"] = c.Id, ["durum"] = new[] { "taslak", "gonderildi", "itiraz" } });
-                    if (acik.Count == 0 && karsiBelgesiEksik == 0 && atelyede == 0 && tasliklar == 0) continue;
+                    long atolyede = 0;
+                    string cariAlani = c.Metin("tur") == "fasoncu" ? "fasoncu_id" : "cari_id";
+                    foreach (var e in app.Listele("is_emri", new Kosul { [cariAlani] = c.Id, ["durum"] = Fb.AcikDurumlar }, "id ASC", 200))
+                        atolyede += app.Kalemler("is_emri", e.Id).Sum(k => Math.Max(0, Fb.AtolyedeKalan(k)));
+                    int onayBekleyen = app.Say("mutabakat", new Kosul { ["cari_id"] = c.Id, ["durum"] = new[] { "taslak", "gonderildi", "itiraz" } });
+                    if (acik.Count == 0 && karsiBelgesiEksik == 0 && atolyede == 0 && onayBekleyen == 0) continue;
                     ozet.Add(new object[] { Ui.Kalin(c.Metin("unvan")), Ui.SecimRozeti(app, "cari", "tur", c["tur"]),
                         Ui.IkiSatir(acik.Count.ToString(Inv), adet != 0 ? Tr.SayiBicim(adet, 0) + " adet" : null),
                         karsiBelgesiEksik > 0 ? Ui.Rozet(karsiBelgesiEksik.ToString(Inv), "turuncu", true) : (object)"0",
-                        Tr.SayiBicim(atelyede, 0),
-                        tasliklar > 0 ? Ui.Rozet(tasliklar.ToString(Inv), "sari", true) : (object)"0" });
+                        Tr.SayiBicim(atolyede, 0),
+                        onayBekleyen > 0 ? Ui.Rozet(onayBekleyen.ToString(Inv), "sari", true) : (object)"0" });
                     idler.Add(c.Id);
                 }
                 var tablo = Ui.Tablo(new[] { new TabloSutunu("Cari", false, "2*"), new TabloSutunu("Tür", false, "Auto"), new TabloSutunu("Mutabakata girmemiş irsaliye", false, "*"), new TabloSutunu("Karşı belgesi eksik giriş", false, "*"), new TabloSutunu("Atölyede kalan (adet)", true, "Auto"), new TabloSutunu("Onay bekleyen mutabakat", false, "*") }, ozet,
-                    yerBos: "Eşleştirilecek açık hareket yok.", onSecim: i => git(idler[i], bas, bit));
+                    yerBos: "Eşleştirilecek açık hareket yok.", onSecim: i => Git(idler[i], bas, bit));
                 return new SayfaIcerigi(Ui.Dikey(16,
                     Ui.Kart(filtre), Ui.Kart(tablo, "Carilere göre açık hareketler")))
                 { Aksiyonlar = { eIrsaliyeDokumu } };
@@ -134,15 +133,15 @@ namespace FasonBant
                 }
 
             // — İş emri tablosu: renk-beden bazında kümülatif hareketler ve atölyede kalan —
-            var emirSatir = new List<object[]>(); var esId = new List<long>(); int acikFark = 0;
+            var emirSatir = new List<object[]>(); var emirSatirId = new List<long>(); int acikFark = 0;
             foreach (var e in emirler.Values)
             {
                 var hareket = Fb.IeHareket(app, e.Id);
                 emirSatir.Add(new object[] { Ui.Kalin(e.Metin("no")), Ui.Kalin(app.GorunumAdi("model_karti", e.Tam("model_karti_id"))),
                     FbArayuz.B(), FbArayuz.B(), FbArayuz.B(), FbArayuz.B(), FbArayuz.B(), FbArayuz.B(), FbArayuz.B(), FbArayuz.B(),
                     Ui.SecimRozeti(app, "is_emri", "durum", e["durum"]) });
-                esId.Add(e.Id);
-                var asortide = new System.Collections.Generic.HashSet<string>(StringComparer.Ordinal);
+                emirSatirId.Add(e.Id);
+                var asortide = new HashSet<string>(StringComparer.Ordinal);
                 foreach (var k in app.Kalemler("is_emri", e.Id))
                 {
                     string renkBeden = Fb.Anahtar(k["renk"], k["beden"]);
@@ -158,7 +157,7 @@ namespace FasonBant
                         Tr.SayiBicim(Fb.H(h, "fire_atolye"), 0) + " / " + Tr.SayiBicim((long)Fb.H(h, "fire") - (long)Fb.H(h, "fire_atolye"), 0), Tr.SayiBicim(k["tamirde_adet"], 0),
                         !fasonKarsi ? rozet : (object)Tr.SayiBicim((long)Fb.H(h, "fasona") - (long)Fb.H(h, "fasondan"), 0),
                         FbArayuz.B() });
-                    esId.Add(e.Id);
+                    emirSatirId.Add(e.Id);
                 }
                 // Cari tarafında olup asortide yok demetler (ör. irsaliyeye konu renk-beden iş emrinde yok)
                 foreach (var (rb, h) in hareket)
@@ -168,24 +167,24 @@ namespace FasonBant
                     acikFark++;
                     emirSatir.Add(new object[] { FbArayuz.B(), Ui.Rozet("Asortide yok: " + rb.Replace("|", " / "), "kirmizi", true),
                         FbArayuz.B(), Tr.SayiBicim(Fb.H(h, "gelen"), 0), FbArayuz.B(), Tr.SayiBicim(Fb.H(h, "sevk"), 0), FbArayuz.B(), FbArayuz.B(), FbArayuz.B(), FbArayuz.B(), FbArayuz.B() });
-                    esId.Add(e.Id);
+                    emirSatirId.Add(e.Id);
                 }
             }
             var tabloEmir = Ui.Tablo(new[] { new TabloSutunu("İş emri", false, "Auto"), new TabloSutunu("Model / renk-beden", false, "1.8*"), new TabloSutunu("Sipariş", true, "Auto"), new TabloSutunu(fasonKarsi ? "Fasona giden" : "Gelen kesimli", true, "Auto"), new TabloSutunu("Kesilen", true, "Auto"), new TabloSutunu(fasonKarsi ? "Fasondan dönen" : "Sevk", true, "Auto"), new TabloSutunu("Tamire gelen", true, "Auto"), new TabloSutunu("Fire atölye / ana firma", true, "Auto"), new TabloSutunu("Tamirde", true, "Auto"), new TabloSutunu(fasonKarsi ? "Fasoncuda kalan" : "Atölyede kalan", true, "Auto"), new TabloSutunu("Durum", false, "Auto") }, emirSatir,
-                yerBos: "Bu cariye ait iş emri yok.", onSecim: i => Gezgin.Ac("is_emri", esId[i]), sonBosluk: false);
+                yerBos: "Bu cariye ait iş emri yok.", onSecim: i => Gezgin.Ac("is_emri", emirSatirId[i]), sonBosluk: false);
 
             // — Dönem irsaliyeleri; eksik karşı belge vurgulu —
             var irsSatir = donemIrs.Select(irs =>
             {
                 object no = Ui.Kalin(irs.Metin("no")), tarih = Tr.TarihBicim(irs["tarih"]), tur = Ui.SecimRozeti(app, "irsaliye", "tur", irs["tur"]);
-                object emir = Cevir.Bos(irs["is_emri_id"]) ? (object)"—" : app.GorunumAdi("is_emri", irs.Tam("is_emri_id"));
+                object emir = Cevir.Bos(irs["is_emri_id"]) ? "—" : app.GorunumAdi("is_emri", irs.Tam("is_emri_id"));
                 object karsi = irs.Metin("yon") == "gelen"
                     ? (Fb.Metin(irs["karsi_belge_no"]).Length > 0 ? irs.Metin("karsi_belge_no") : (object)Ui.Rozet("Karşı belge yok", "turuncu", true))
                     : irs.Metin("karsi_belge_no");
                 object adet = Tr.SayiBicim(irs["toplam_adet"], 0);
                 object durum = Ui.SecimRozeti(app, "irsaliye", "e_irsaliye_durum", irs["e_irsaliye_durum"]);
-                object mut = !Cevir.Bos(irs["mutabakat_id"]) ? (object)app.GorunumAdi("mutabakat", irs.Tam("mutabakat_id"))
-                    : ((irs.Metin("tur") is "musteriye_sevk" or "fasondan_donus" or "tamire_gelen") ? (object)Ui.Rozet("Açık", "sari", true) : (object)"—");
+                object mut = !Cevir.Bos(irs["mutabakat_id"]) ? app.GorunumAdi("mutabakat", irs.Tam("mutabakat_id"))
+                    : ((irs.Metin("tur") is "musteriye_sevk" or "fasondan_donus" or "tamire_gelen") ? (object)Ui.Rozet("Açık", "sari", true) : "—");
                 return new object[] { no, tarih, tur, emir, karsi, adet, durum, mut };
             }).ToList();
             var tabloIrs = Ui.Tablo(new[] { new TabloSutunu("İrsaliye", false, "Auto"), new TabloSutunu("Tarih", false, "Auto"), new TabloSutunu("Tür", false, "Auto"), new TabloSutunu("İş emri", false, "*"), new TabloSutunu("Karşı belge no", false, "*"), new TabloSutunu("Adet", true, "Auto"), new TabloSutunu("e-İrsaliye", false, "Auto"), new TabloSutunu("Mutabakat", false, "*") }, irsSatir,
@@ -193,8 +192,8 @@ namespace FasonBant
 
             // — Mutabakata girmemiş satırlar + matrah, toplu aktarma —
             var secimler = new List<CheckBox>();
-            var iade = new List<object[]>();
-            decimal ek = 0; var mAdaylar = new HashSet<long>();
+            var adaySatir = new List<object[]>();
+            decimal brutMatrah = 0; var adayEmirIdleri = new HashSet<long>();
             foreach (var irs in Fb.MutabakatAdaylari(app, cariId, bas, bit))
             {
                 Kayit emir = Cevir.Bos(irs["is_emri_id"]) ? null : app.Bul("is_emri", irs.Tam("is_emri_id"));
@@ -202,38 +201,37 @@ namespace FasonBant
                 decimal fiyat = fasonKarsi ? emir.Ondalik("fasoncu_birim_fiyati") : emir.Ondalik("birim_iscilik_fiyati");
                 long adet = irs.Tam("toplam_adet") * (irs.Metin("tur") == "tamire_gelen" ? -1 : 1);
                 decimal tutar = adet * fiyat;
-                ek += tutar; mAdaylar.Add(emir.Id);
+                brutMatrah += tutar; adayEmirIdleri.Add(emir.Id);
                 var cb = new CheckBox { IsChecked = true, VerticalAlignment = System.Windows.VerticalAlignment.Center, ToolTip = "Seç", Tag = irs.Id };
                 secimler.Add(cb);
-                long irsId = irs.Id;
-                iade.Add(new object[] { cb,
-                    Ui.Baglanti(irs.Metin("no"), () => Gezgin.Ac("irsaliye", irsId)),
+                adaySatir.Add(new object[] { cb,
+                    Ui.Baglanti(irs.Metin("no"), () => Gezgin.Ac("irsaliye", irs.Id)),
                     Tr.TarihBicim(irs["tarih"]), Ui.SecimRozeti(app, "irsaliye", "tur", irs["tur"]),
                     emir.Metin("no") + " · " + app.GorunumAdi("model_karti", emir.Tam("model_karti_id")),
                     Tr.SayiBicim(adet, 0), para ? Tr.ParaBicim(fiyat, "₺") : "•••", para ? (object)Ui.Kalin(Tr.ParaBicim(tutar, "₺")) : "•••" });
             }
 
             // — Atölye sorumlu + müşteri onaylı fireler (kesilecek) —
-            long firZ = 0;
-            foreach (var ieid in mAdaylar)
+            long fireAdet = 0;
+            foreach (var ieid in adayEmirIdleri)
             {
-                var firler = app.Listele("kalite_kontrol", new Kosul { ["is_emri_id"] = ieid, ["fire_sorumlusu"] = "atolye", ["musteri_onayli"] = 1, ["mutabakat_id"] = null, ["fire_adet >"] = 0 });
-                firZ += firler.Sum(f => f.Tam("fire_adet"));
+                var fireler = app.Listele("kalite_kontrol", new Kosul { ["is_emri_id"] = ieid, ["fire_sorumlusu"] = "atolye", ["musteri_onayli"] = 1, ["mutabakat_id"] = null, ["fire_adet >"] = 0 });
+                fireAdet += fireler.Sum(f => f.Tam("fire_adet"));
             }
-            decimal firTutar = firZ * cari.Ondalik("fire_birim_bedeli");
+            decimal fireTutar = fireAdet * cari.Ondalik("fire_birim_bedeli");
 
-            decimal net = ek - firTutar;
+            decimal net = brutMatrah - fireTutar;
             decimal kdv = Fb.Yuvarla(net * app.SektorAyarOndalik("kdv_orani", 20) / 100, 2);
             decimal tev = cari.Tam("tevkifat_uygulanir") == 1 ? Fb.Yuvarla(kdv * app.SektorAyarOndalik("tevkifat_yuzde", 70) / 100, 2) : 0m;
             var ozetKarti = Ui.DengeliIzgara(new[] {
-                Ui.Istatistik("Mutabakata girmemiş irsaliye", iade.Count.ToString(Inv), "fis", iade.Count > 0 ? "sari" : "gri", Tr.TarihBicim(bas) + " – " + Tr.TarihBicim(bit)),
+                Ui.Istatistik("Mutabakata girmemiş irsaliye", adaySatir.Count.ToString(Inv), "fis", adaySatir.Count > 0 ? "sari" : "gri", Tr.TarihBicim(bas) + " – " + Tr.TarihBicim(bit)),
                 Ui.Istatistik("Açık renk-beden farkı", acikFark.ToString(Inv), "uyari", acikFark > 0 ? "kirmizi" : "yesil", "Eksi ya da kapanmış işte kalan"),
-                Ui.Istatistik("Onaylı atölye firesi (kesilecek)", Tr.SayiBicim(firZ, 0) + " adet", "makas", firZ > 0 ? "turuncu" : "gri", para ? Tr.ParaBicim(firTutar, "₺") + " kesinti" : null),
+                Ui.Istatistik("Onaylı atölye firesi (kesilecek)", Tr.SayiBicim(fireAdet, 0) + " adet", "makas", fireAdet > 0 ? "turuncu" : "gri", para ? Tr.ParaBicim(fireTutar, "₺") + " kesinti" : null),
                 Ui.Istatistik("Tahmini ödenecek", para ? Tr.ParaBicim(net + kdv - tev, "₺") : "•••", "para", "yesil", para ? $"Matrah {Tr.ParaBicim(net, "₺")} · KDV {Tr.ParaBicim(kdv, "₺")} · tevkifat {Tr.ParaBicim(tev, "₺")}" : null)
             }, 4, 16, 220);
-            object bilgi = iade.Count > 0
-                ? Ui.Kart(Ui.Tablo(new[] { new TabloSutunu(string.Empty, false, "34"), new TabloSutunu("İrsaliye", false, "Auto"), new TabloSutunu("Tarih", false, "Auto"), new TabloSutunu("Tür", false, "Auto"), new TabloSutunu("İş emri", false, "2*"), new TabloSutunu("Adet", true, "Auto"), new TabloSutunu("Birim fiyat", true, "Auto"), new TabloSutunu("Tutar", true, "Auto") }, iade,
-                    ekSatir: para ? new object[] { null, null, null, null, Ui.Kalin("Matrah (kesinti öncesi)"), null, null, FbArayuz.SagKalin(Tr.ParaBicim(ek, "₺")) } : null,
+            object bilgi = adaySatir.Count > 0
+                ? Ui.Kart(Ui.Tablo(new[] { new TabloSutunu(string.Empty, false, "34"), new TabloSutunu("İrsaliye", false, "Auto"), new TabloSutunu("Tarih", false, "Auto"), new TabloSutunu("Tür", false, "Auto"), new TabloSutunu("İş emri", false, "2*"), new TabloSutunu("Adet", true, "Auto"), new TabloSutunu("Birim fiyat", true, "Auto"), new TabloSutunu("Tutar", true, "Auto") }, adaySatir,
+                    ekSatir: para ? new object[] { null, null, null, null, Ui.Kalin("Matrah (kesinti öncesi)"), null, null, FbArayuz.SagKalin(Tr.ParaBicim(brutMatrah, "₺")) } : null,
                     yerBos: "Kayıt bulunamadı."), "Mutabakata aktarılacak irsaliyeler",
                     izinYaz ? Ui.Buton("Seçilenlerle mutabakat taslağı oluştur", "ana", "onay", () =>
                     {
@@ -244,7 +242,7 @@ namespace FasonBant
                         KayitIslemleri.Duyur("mutabakat", mid); KayitIslemleri.Duyur("irsaliye", 0);
                         Gezgin.Ac("mutabakat", mid);
                     }) : null)
-                : (object)Ui.Kart(Ui.Bos("Bu dönemde mutabakata girmemiş " + (fasonKarsi ? "fasondan dönüş" : "sevk") + " irsaliyesi yok.", "onay"), "Mutabakata aktarılacak irsaliyeler");
+                : Ui.Kart(Ui.Bos("Bu dönemde mutabakata girmemiş " + (fasonKarsi ? "fasondan dönüş" : "sevk") + " irsaliyesi yok.", "onay"), "Mutabakata aktarılacak irsaliyeler");
 
             return new SayfaIcerigi(Ui.Dikey(16,
                 Ui.Kart(filtre), ozetKarti, bilgi,
