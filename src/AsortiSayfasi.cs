@@ -25,7 +25,7 @@ public static class AsortiSayfasi
     }
     internal static SayiAlani AdetKutusu(long? v, string ipucu = null)
     {
-        var a = Ui.Sayi(null, v.HasValue ? (decimal)v.Value : null, 0, null, false, null, null, 0m);
+        var a = Ui.Sayi(null, v, 0, null, false, null, null, 0m);
         a.Kutu.ToolTip = ipucu;
         return a;
     }
@@ -111,7 +111,7 @@ public static class AsortiSayfasi
         {
             // The order tab maps to the stored field siparis_adet; the other tab keys are used as
             // field names, and the workshop tab is computed.
-            var fn = sekme == "siparis" ? "siparis_adet" : sekme;
+            var alan = sekme == "siparis" ? "siparis_adet" : sekme;
             var ad = Alanlar.First(a => a.Anahtar == sekme).Ad;
             if (renkler.Count == 0 || bedenler.Count == 0)
             {
@@ -123,20 +123,20 @@ public static class AsortiSayfasi
             foreach (var renk in renkler)
             {
                 var satir = new List<object> { Ui.Kalin(renk) };
-                long rt = 0;
+                long satirToplam = 0;
                 for (var i = 0; i < bedenler.Count; i++)
                 {
                     kalemByKey.TryGetValue(Fb.Anahtar(renk, bedenler[i]), out var k);
                     long? v = k != null
-                        ? (fn == "atolyede" ? Fb.AtolyedeKalan(k) : k.Tam(fn))
+                        ? (alan == "atolyede" ? Fb.AtolyedeKalan(k) : k.Tam(alan))
                         : (long?)null;
                     // Empty cells count as zero in both the row and column totals.
-                    rt += v ?? 0;
+                    satirToplam += v ?? 0;
                     bedenTop[i] += v ?? 0;
                     if (v == null) { satir.Add(Ui.Yazi("—", true, 13, false, false)); continue; }
                     // Non-zero workshop remainders are highlighted: negative in the danger colour,
                     // positive in the warning colour.
-                    if (fn == "atolyede" && v != 0)
+                    if (alan == "atolyede" && v != 0)
                     {
                         var vurgu = Ui.Kalin(Tr.SayiBicim(v));
                         vurgu.SetResourceReference(TextBlock.ForegroundProperty, v < 0 ? "DangerBrush" : "WarnBrush");
@@ -144,14 +144,14 @@ public static class AsortiSayfasi
                     }
                     else satir.Add(Tr.SayiBicim(v));
                 }
-                satir.Add(SagKalin(Tr.SayiBicim(rt)));
+                satir.Add(SagKalin(Tr.SayiBicim(satirToplam)));
                 satirlar.Add(satir.ToArray());
             }
             var bas = new List<TabloSutunu> { new("Renk \\ Beden", false, "1.4*", 120) };
             bas.AddRange(bedenler.Select(x => new TabloSutunu(x, true, "*", 70)));
             bas.Add(new TabloSutunu("Toplam", true, "*", 80));
             var son = new List<object> { Ui.Kalin("Toplam") };
-            son.AddRange(bedenTop.Select(x => (object)SagKalin(Tr.SayiBicim(x))));
+            son.AddRange(bedenTop.Select(x => SagKalin(Tr.SayiBicim(x))));
             son.Add(SagKalin(Tr.SayiBicim(bedenTop.Sum())));
             icerik.Children.Add(Ui.Kart(Ui.Tablo(bas, satirlar, son, null, "Kayıt bulunamadı.", false, null, true), ad));
             return s;
@@ -162,8 +162,8 @@ public static class AsortiSayfasi
         {
             // Sums the source quantity of each line, which the message describes as cut or
             // received-cut.
-            var kesimSum = kalemler.Sum(Fb.Kaynak);
-            icerik.Children.Add(Ui.Uyari("Kesilen / gelen kesimli toplam: " + Tr.SayiBicim(kesimSum) + " · bant çıkışı: " + Tr.SayiBicim(emir["uretilen_toplam"])
+            var kaynakToplam = kalemler.Sum(Fb.Kaynak);
+            icerik.Children.Add(Ui.Uyari("Kesilen / gelen kesimli toplam: " + Tr.SayiBicim(kaynakToplam) + " · bant çıkışı: " + Tr.SayiBicim(emir["uretilen_toplam"])
                 + " · sevk: " + Tr.SayiBicim(emir["sevk_toplam"]) + " adet. Diğer adetler için yukarıdaki sekmelere bakın.", "bilgi"));
         }
         return s;
@@ -184,22 +184,22 @@ public static class AsortiSayfasi
             izgara.ColumnDefinitions.Add(new ColumnDefinition { Width = c == 0 ? new GridLength(140) : c == nb + 3 ? new GridLength(120) : new GridLength(86) });
         for (var r = 0; r < nr + 4; r++)
             izgara.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        void km(UIElement o, int r, int c)
+        void Yerlestir(UIElement o, int r, int c)
         {
             if (o is FrameworkElement f) f.Margin = new Thickness(3);
             Grid.SetRow(o, r); Grid.SetColumn(o, c); izgara.Children.Add(o);
         }
         // Başlık satırı
-        km(BaslikYazi("Renk \\ Beden", false), 0, 0);
-        for (var c = 0; c < nb; c++) km(BaslikYazi(bedenler[c]), 0, c + 1);
+        Yerlestir(BaslikYazi("Renk \\ Beden", false), 0, 0);
+        for (var c = 0; c < nb; c++) Yerlestir(BaslikYazi(bedenler[c]), 0, c + 1);
         var yeniBeden = Ui.Metin(null, null, "+ beden");
-        km(yeniBeden, 0, nb + 1);
-        km(BaslikYazi("Toplam"), 0, nb + 2);
-        km(BaslikYazi("Renk toplamı"), 0, nb + 3);
+        Yerlestir(yeniBeden, 0, nb + 1);
+        Yerlestir(BaslikYazi("Toplam"), 0, nb + 2);
+        Yerlestir(BaslikYazi("Renk toplamı"), 0, nb + 3);
         // Beden oranı satırı (önizleme 2. satır)
-        km(BaslikYazi("Beden oranı", false), 1, 0);
+        Yerlestir(BaslikYazi("Beden oranı", false), 1, 0);
         var oranlar = new SayiAlani[nb + 1];
-        for (var c = 0; c <= nb; c++) { oranlar[c] = AdetKutusu(null, "Beden oranı"); km(oranlar[c], 1, c + 1); }
+        for (var c = 0; c <= nb; c++) { oranlar[c] = AdetKutusu(null, "Beden oranı"); Yerlestir(oranlar[c], 1, c + 1); }
         // Renk satırları
         var hucre = new SayiAlani[nr + 1, nb + 1];
         var renkToplam = new SayiAlani[nr + 1];
@@ -209,22 +209,22 @@ public static class AsortiSayfasi
         MetinAlani yeniRenk = null;
         for (var r = 0; r <= nr; r++)
         {
-            if (r < nr) km(BaslikYazi(renkler[r], false), r + 2, 0);
-            else { yeniRenk = Ui.Metin(null, null, "+ renk"); km(yeniRenk, r + 2, 0); }
+            if (r < nr) Yerlestir(BaslikYazi(renkler[r], false), r + 2, 0);
+            else { yeniRenk = Ui.Metin(null, null, "+ renk"); Yerlestir(yeniRenk, r + 2, 0); }
             for (var c = 0; c <= nb; c++)
             {
                 var val = r < nr && c < nb && kalemByKey.TryGetValue(Fb.Anahtar(renkler[r], bedenler[c]), out var k)
                     ? (long?)k.Tam("siparis_adet") : null;
                 hucre[r, c] = AdetKutusu(val, "Adet");
-                km(hucre[r, c], r + 2, c + 1);
+                Yerlestir(hucre[r, c], r + 2, c + 1);
             }
-            satirTop[r] = BaslikYazi("0"); km(satirTop[r], r + 2, nb + 2);
+            satirTop[r] = BaslikYazi("0"); Yerlestir(satirTop[r], r + 2, nb + 2);
             renkToplam[r] = AdetKutusu(null, "Renk toplamı (dağıt)");
-            km(renkToplam[r], r + 2, nb + 3);
+            Yerlestir(renkToplam[r], r + 2, nb + 3);
         }
-        km(BaslikYazi("Toplam", false), nr + 3, 0);
-        for (var c = 0; c <= nb; c++) { sutunTop[c] = BaslikYazi("0"); km(sutunTop[c], nr + 3, c + 1); }
-        km(genelTop, nr + 3, nb + 2);
+        Yerlestir(BaslikYazi("Toplam", false), nr + 3, 0);
+        for (var c = 0; c <= nb; c++) { sutunTop[c] = BaslikYazi("0"); Yerlestir(sutunTop[c], nr + 3, c + 1); }
+        Yerlestir(genelTop, nr + 3, nb + 2);
 
         // Recomputes row, column and grand totals from every cell, including the extra row and
         // column, so unnamed new cells still count until saved.
@@ -242,10 +242,10 @@ public static class AsortiSayfasi
             for (var c = 0; c <= nb; c++) sutunTop[c].Text = Tr.SayiBicim(sut[c]);
             genelTop.Text = Tr.SayiBicim(genel);
         }
-        EventHandler kl = (a, c) => Toplamla();
+        EventHandler hucreDegisti = (_, _) => Toplamla();
         // Every cell change triggers a full recount; the grid is small, so recounting everything
         // is simpler than incremental updates.
-        foreach (var h in hucre) h.Degisti += kl;
+        foreach (var h in hucre) h.Degisti += hucreDegisti;
         Toplamla();
 
         // Index nr is the extra "+ colour" row, whose name comes from the free-text box; an empty
@@ -311,8 +311,8 @@ public static class AsortiSayfasi
             foreach (var (key, kalem) in kalemByKey)
                 if (!gorulen.Contains(key))
                     yeni.Add(new Kayit { ["id"] = kalem.Id, ["renk"] = kalem.Metin("renk"), ["beden"] = kalem.Metin("beden"), ["siparis_adet"] = kalem.Tam("siparis_adet") });
-            // The list is empty only when no cell has a quantity and no existing line exists,
-            // because every existing line is added above.
+            // The list is empty only when no cell has a quantity and no existing line has flow or
+            // lies outside the grid.
             if (yeni.Count == 0) { app.Bildir("uyari", "En az bir hücreye sipariş adedi girin."); return; }
             // On a failed save the page is not refreshed, so the user's grid entries stay in
             // place.
