@@ -4,13 +4,6 @@ using CY.Belge;
 using CY.Veri;
 using System.Windows;
 using System.Windows.Controls;
-using Brushes = System.Windows.Media.Brushes;
-using Button = System.Windows.Controls.Button;
-using FontWeights = System.Windows.FontWeights;
-using Grid = System.Windows.Controls.Grid;
-using TextBlock = System.Windows.Controls.TextBlock;
-using Thickness = System.Windows.Thickness;
-using ToolTip = System.Windows.Controls.ToolTip;
 
 namespace FasonBant;
 
@@ -36,9 +29,9 @@ public static class AySonuSayfasi
         // Dönemde ilişkisi olan personel: çalışmaya başlamış ve henüz ayrılmamış
         var personeller = new OrderedDictionary<long, Kayit>();
         // At most 1000 workers are read. Workers beyond that are not listed.
-        var perso = app.Listele("personel",
+        var tumPersonel = app.Listele("personel",
             orderBy: "ad_soyad ASC", take: 1000, skip: 0);
-        foreach (var p in perso)
+        foreach (var p in tumPersonel)
         {
             var giris = Fb.Gun(p["ise_giris_tarihi"]);
             var cikis = Fb.Gun(p["cikis_tarihi"]);
@@ -73,8 +66,8 @@ public static class AySonuSayfasi
         // Satırlar
         var satirlar = new List<object[]>();
         var girdiler = new List<Satir>();
-        decimal onayToplam = 0, asgariToplam = 0, mesaiToplam = 0;
-        int uyarili = 0, onayli = 0;
+        decimal odenecekToplam = 0, asgariToplam = 0, mesaiToplam = 0;
+        int uyarili = 0, taslakSayisi = 0;
         foreach (var (pid, p) in personeller)
         {
             var dahaOnce = mevcut.TryGetValue(pid, out var h);
@@ -95,16 +88,15 @@ public static class AySonuSayfasi
                 hv["prim"] = h!["prim"];
                 hv["diger_kesinti"] = h["diger_kesinti"];
                 hv["odenecek"] = Fb.HakedisOdenecek(hv);
-                // onayli counts draft rows, not approved ones. The approve button only appears
-                // when it is above zero.
-                onayli++;
+                // The approve button only appears when there is at least one draft.
+                taslakSayisi++;
             }
 
             var uyarilar = onaylandi
                 ? h!.Metin("uyarilar").Split('\n', StringSplitOptions.RemoveEmptyEntries).ToList()
                 : hesap.Uyarilar;
             if (uyarilar.Count > 0) uyarili++;
-            onayToplam += hv.Ondalik("odenecek");
+            odenecekToplam += hv.Ondalik("odenecek");
             asgariToplam += hv.Ondalik("asgari_tamamlama");
             mesaiToplam += hv.Ondalik("fazla_mesai_saat");
 
@@ -165,7 +157,7 @@ public static class AySonuSayfasi
         var istat = Ui.DengeliIzgara(new[]
         {
             Ui.Istatistik("Personel", personeller.Count.ToString(Inv), ikon: "kullanicilar", renk: "mavi", yardim: donemler[donem]),
-            Ui.Istatistik("Toplam ödenecek", Tr.ParaBicim(onayToplam), ikon: "para", renk: "yesil", yardim: "Avans düşülmüş net"),
+            Ui.Istatistik("Toplam ödenecek", Tr.ParaBicim(odenecekToplam), ikon: "para", renk: "yesil", yardim: "Avans düşülmüş net"),
             Ui.Istatistik("Asgari ücret tamamlaması", Tr.ParaBicim(asgariToplam), ikon: "kalkan",
                 renk: asgariToplam > 0 ? "turuncu" : "gri"),
             Ui.Istatistik("Uyarılı personel", uyarili.ToString(Inv), ikon: "uyari", renk: uyarili > 0 ? "kirmizi" : "yesil",
@@ -225,12 +217,12 @@ public static class AySonuSayfasi
                 app.Bildir("basari", olusan + " hakediş oluşturuldu, " + guncellenen + " taslak güncellendi"
                     + (atlanan > 0 ? ", " + atlanan + " onaylı hakediş atlandı" : "") + ".");
                 KayitIslemleri.Duyur("personel_hakedis");
-                // The page is redrawn so mevcut, onayli and the row states reflect the records
+                // The page is redrawn so mevcut, taslakSayisi and the row states reflect the records
                 // just saved.
                 b.Yenile();
             })
         };
-        if (Fb.Yonetici(app) && onayli > 0)
+        if (Fb.Yonetici(app) && taslakSayisi > 0)
             islemler.Add(Ui.Buton("Taslakları onayla ve kilitle", "basari", "kilit", () =>
             {
                 // The manager check is repeated inside the handler, because the button was added
@@ -286,7 +278,7 @@ public static class AySonuSayfasi
         {
             var islemSatiri = Ui.Yatay(8, islemler.ToArray());
             islemSatiri.Margin = new Thickness(14, 12, 14, 14);
-            ((Panel)icerik).Children.Add(islemSatiri);
+            icerik.Children.Add(islemSatiri);
         }
 
         var notBlok = Ui.Ipucu(
