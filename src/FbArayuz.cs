@@ -128,24 +128,24 @@ namespace FasonBant
         /// <summary>İş emri özeti: renk × beden matrisi, özet kartları, tahmini bitiş ve WhatsApp.</summary>
         public static UIElement IsEmriDetay(Kayit ie, Uygulama app)
         {
-            var rows = app.Kalemler("is_emri", ie.Id);
+            var kalemler = app.Kalemler("is_emri", ie.Id);
             // The eight slots follow the order of v below. Index 0 is siparis_adet and index 7 is
             // kalan_adet.
-            var top = new long[8];
+            var toplamlar = new long[8];
             var satirlar = new List<object[]>();
-            foreach (var k in rows)
+            foreach (var k in kalemler)
             {
-                long akif = AtolyedeKalan(k);
+                long atolyede = AtolyedeKalan(k);
                 long[] v = { k.Tam("siparis_adet"), k.Tam("gelen_kesimli_adet"), k.Tam("kesilen_adet"), k.Tam("uretilen_adet"),
                     k.Tam("sevk_adet"), k.Tam("tamirde_adet"), k.Tam("fire_adet"), k.Tam("kalan_adet") };
-                for (int i = 0; i < v.Length; i++) top[i] += v[i];
+                for (int i = 0; i < v.Length; i++) toplamlar[i] += v[i];
                 var satir = new List<object> { k.Metin("renk"), k.Metin("beden") };
                 satir.AddRange(v.Select(x => Tr.SayiBicim(x)));
                 // A row gets a coloured badge only when the left-in-workshop count is non-zero and
                 // the row has a source quantity. A negative value is red, a positive one is
                 // yellow, and anything else shows a plain "0".
-                satir.Add(akif != 0 && Kaynak(k) > 0
-                    ? (akif < 0 ? (object)Ui.Rozet(S(akif), "kirmizi", true) : Ui.Rozet(S(akif), "sari", true))
+                satir.Add(atolyede != 0 && Kaynak(k) > 0
+                    ? (atolyede < 0 ? Ui.Rozet(S(atolyede), "kirmizi", true) : Ui.Rozet(S(atolyede), "sari", true))
                     : (object)"0");
                 satirlar.Add(satir.ToArray());
             }
@@ -160,25 +160,25 @@ namespace FasonBant
             // null under Atölyede. That matches the eleven columns above. It is left out when
             // there are no rows, so the empty text shows instead.
             TabloGorunumu matris = Ui.Tablo(sut, satirlar,
-                rows.Count == 0 ? null : new object[] { Ui.Kalin("Toplam"), null }.Concat(top.Select(v => Ui.Kalin(Tr.SayiBicim(v)))).Concat(new object[] { null }).ToArray(),
+                kalemler.Count == 0 ? null : new object[] { Ui.Kalin("Toplam"), null }.Concat(toplamlar.Select(v => Ui.Kalin(Tr.SayiBicim(v)))).Concat(new object[] { null }).ToArray(),
                 yerBos: "Asorti girilmemiş.");
 
             var tah = TerminTahmin(app, ie);
             // Any risk value other than the three known colours falls back to grey, so the card
             // colour is always a known badge colour.
-            string rz = tah.Risk is "kirmizi" or "sari" or "yesil" ? tah.Risk : "gri";
-            string? gcAlt = null;
+            string riskRengi = tah.Risk is "kirmizi" or "sari" or "yesil" ? tah.Risk : "gri";
+            string? terminAlt = null;
             // A positive day difference between the due date and the forecast finish means the
             // forecast is later than the due date. Zero or a negative difference reads as on time.
-            if (tah.Tarih != null) { long gc = Tr.GunFarki(ie["termin_tarihi"], tah.Tarih); gcAlt = gc > 0 ? gc + " gün gecikme riski" : "Zamanında"; }
+            if (tah.Tarih != null) { long gecikme = Tr.GunFarki(ie["termin_tarihi"], tah.Tarih); terminAlt = gecikme > 0 ? gecikme + " gün gecikme riski" : "Zamanında"; }
             var ista = new UIElement[]
             {
                 Ui.Istatistik("İlerleme (sevk)", Tr.SayiKisa(ie["ilerleme_yuzde"] ?? 0, 1) + " %", "artis", "mavi",
                     Tr.SayiBicim(ie["sevk_toplam"]) + " / " + Tr.SayiBicim(ie["toplam_adet"]) + " adet"),
                 Ui.Istatistik("Bant çıkışı", Tr.SayiBicim(ie["uretilen_toplam"]), "fabrika", "mor", "Fire: " + Tr.SayiBicim(ie["fire_toplam"])),
-                Ui.Istatistik("Tahmini bitiş", tah.Tarih != null ? Tr.TarihBicim(tah.Tarih) : "—", "takvim", rz,
+                Ui.Istatistik("Tahmini bitiş", tah.Tarih != null ? Tr.TarihBicim(tah.Tarih) : "—", "takvim", riskRengi,
                     tah.Gunluk > 0 ? "Günlük " + Tr.SayiBicim(tah.Gunluk) + " adet (" + (tah.Kaynak == "son5gun" ? "son 5 gün" : "bant kapasitesi") + ")" : "Üretim verisi yok"),
-                Ui.Istatistik("Termin", Tr.TarihBicim(ie["termin_tarihi"]), "saat", rz, gcAlt),
+                Ui.Istatistik("Termin", Tr.TarihBicim(ie["termin_tarihi"]), "saat", riskRengi, terminAlt),
             };
 
             // With no customer the WhatsApp button still works, and it gets a null phone number.
@@ -242,14 +242,14 @@ namespace FasonBant
             var bugun = Saat.Bugun;
             string yil = bugun.Year.ToString(Inv);
             decimal fm = YillikMesai(app, p.Id, yil, 0);
-            string ayAdi = bugun.ToString("yyyy-MM", Inv);
+            string donem = bugun.ToString("yyyy-MM", Inv);
             // The range covers only the current calendar month, derived from the "yyyy-MM" period
             // name.
-            var (basI, bitI) = DonemAralik(ayAdi);
+            var (donemBas, donemBit) = DonemAralik(donem);
             var ay = app.Db.Satir(
                 "SELECT COALESCE(SUM(uk.`adet`),0) AS `adet`, COALESCE(SUM(uk.`kazanilan_dk`),0) AS `dk`, COALESCE(SUM(uk.`tutar`),0) AS `tutar` " +
                 "FROM `uretim_kalem` uk JOIN `uretim_fisi` uf ON uf.`id` = uk.`uretim_fisi_id` WHERE uk.`personel_id` = ? AND uf.`tarih` >= ? AND uf.`tarih` <= ?",
-                p.Id, basI, bitI);
+                p.Id, donemBas, donemBit);
             long? yas = Yas(p["dogum_tarihi"]);
             // Without a birth date the age is null, so no young-worker warning is shown.
             bool genc = yas.HasValue && yas < 18;
@@ -306,7 +306,7 @@ namespace FasonBant
                 dikey.Children.Add(Ui.Uyari("Mutabakat 3 günden uzun süredir onay bekliyor; ana firmayı arayın.", "uyari"));
 
             var butonlar = new WrapPanel();
-            var lstep = new List<Button>
+            var dugmeler = new List<Button>
             {
                 Ui.Buton("Ekstreyi yazdır / PDF", "ikincil", "yazdir", () => Gezgin.Yazdir("mutabakat", m.Id, "mutabakat-ekstresi")),
                 Ui.Buton("WhatsApp ile gönder", "hayalet", "whatsapp", () => Ileti.Baglanti(Whatsapp(cari?["telefon"], metin))),
@@ -315,9 +315,9 @@ namespace FasonBant
             // Every part of the mailto link is URI-escaped so that line breaks and symbols in the
             // message survive.
             if (cari != null && !Cevir.Bos(cari["eposta"]))
-                lstep.Add(Ui.Buton("E-posta ile gönder", "hayalet", "posta", () => Ileti.Baglanti("mailto:" + Uri.EscapeDataString(cari.Metin("eposta"))
+                dugmeler.Add(Ui.Buton("E-posta ile gönder", "hayalet", "posta", () => Ileti.Baglanti("mailto:" + Uri.EscapeDataString(cari.Metin("eposta"))
                     + "?subject=" + Uri.EscapeDataString(m.Metin("no") + " fason mutabakatı") + "&body=" + Uri.EscapeDataString(metin))));
-            foreach (Button b in lstep) { b.Margin = new Thickness(0, 0, 8, 6); butonlar.Children.Add(b); }
+            foreach (Button b in dugmeler) { b.Margin = new Thickness(0, 0, 8, 6); butonlar.Children.Add(b); }
             dikey.Children.Add(butonlar);
             return Ui.Bolum("Mutabakat özeti", dikey);
         }
@@ -356,13 +356,13 @@ namespace FasonBant
                 // The percentage is the output over the daily target, rounded to a whole number.
                 // For example, 450 out of 600 gives 75. Without a target it is 0, and Cubuk clamps
                 // the result to 0–100.
-                decimal pct = g.GunlukHedef > 0 ? Yuvarla((decimal)g.Cikis / g.GunlukHedef * 100, 0) : 0;
+                decimal yuzde = g.GunlukHedef > 0 ? Yuvarla((decimal)g.Cikis / g.GunlukHedef * 100, 0) : 0;
                 decimal hedefVerim = b.Ondalik("hedef_verim_yuzde");
-                var cubuk = Cubuk(pct, Tr.SayiBicim(g.Cikis) + (g.GunlukHedef != 0 ? " / " + Tr.SayiBicim(g.GunlukHedef) : string.Empty), "yesil");
+                var cubuk = Cubuk(yuzde, Tr.SayiBicim(g.Cikis) + (g.GunlukHedef != 0 ? " / " + Tr.SayiBicim(g.GunlukHedef) : string.Empty), "yesil");
                 cubuk.ToolTip = "Bugün çıkış / günlük hedef";
                 satirlar.Add(new object[] {
                     Ui.IkiSatir(b.Metin("kod"), b.Metin("ad"), true),
-                    g.IsEmri?.Metin("no") ?? "—", cubuk, g.SaatlikHedef != 0 ? (object)S(g.SaatlikHedef) : "—",
+                    g.IsEmri?.Metin("no") ?? "—", cubuk, g.SaatlikHedef != 0 ? S(g.SaatlikHedef) : "—",
                     Ui.Rozet("%" + Tr.SayiKisa(g.Verim, 1), g.Verim >= (hedefVerim != 0 ? hedefVerim : 70) ? "yesil"
                         : g.Verim >= 50 ? "sari" : g.Verim > 0 ? "kirmizi" : "gri", true),
                 });
