@@ -14,7 +14,7 @@ namespace FasonBant
         static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
 
         /// <summary>Tarih aralığı filtresi — varsayılan ayın başı – bugün.</summary>
-        static (string Bas, string Bit, UIElement on) TarihFiltresi(SayfaBaglami b, string varsayilanBas)
+        static (string Bas, string Bit, UIElement Filtre) TarihFiltresi(SayfaBaglami b, string varsayilanBas)
         {
             var bas = Alan.TarihCoz(Fb.Metin(b.Al("bas")));
             var bit = Alan.TarihCoz(Fb.Metin(b.Al("bit")));
@@ -157,11 +157,11 @@ namespace FasonBant
                 object tel = cari?["telefon"];
                 satirlar.Add(new object[]
                 {
-                    Ui.Kalin(r.Metin("no")), cari?.Metin("unvan") ?? (string)"",
+                    Ui.Kalin(r.Metin("no")), cari?.Metin("unvan") ?? "",
                     app.GorunumAdi("model_karti", r.Tam("model_karti_id")),
-                    !Cevir.Bos(r["bant_id"]) ? app.GorunumAdi("bant", r.Tam("bant_id")) : (object)"—",
+                    !Cevir.Bos(r["bant_id"]) ? app.GorunumAdi("bant", r.Tam("bant_id")) : "—",
                     Tr.SayiBicim(r["toplam_adet"], 0), Tr.SayiBicim(r["uretilen_toplam"], 0), Tr.SayiBicim(tah.Kalan, 0),
-                    tah.Gunluk > 0m ? Tr.SayiBicim(tah.Gunluk, 0) + (tah.Kaynak == "kapasite" ? " (kap.)" : "") : (object)"—",
+                    tah.Gunluk > 0m ? Tr.SayiBicim(tah.Gunluk, 0) + (tah.Kaynak == "kapasite" ? " (kap.)" : "") : "—",
                     Tr.TarihBicim(r["termin_tarihi"]),
                     Ui.IkiSatir(tah.Tarih != null ? Tr.TarihBicim(tah.Tarih) : "—",
                         sapma != null ? "(" + (sapma > 0 ? "+" : "") + sapma + " gün)" : null),
@@ -169,13 +169,13 @@ namespace FasonBant
                     Ui.Baglanti("WhatsApp", () => Ileti.Baglanti(Fb.Whatsapp(tel, ozet))),
                 });
             }
-            var ekload = new UIElement[]
+            var kartlar = new UIElement[]
             {
                 Ui.Istatistik("Gecikecek", sayac["kirmizi"].ToString(Inv), "uyari", "kirmizi", "Tahmini bitiş > termin"),
                 Ui.Istatistik("Riskli", sayac["sari"].ToString(Inv), "saat", "sari", "Termine 2 gün ya da daha az"),
                 Ui.Istatistik("Zamanında", sayac["yesil"].ToString(Inv), "onay", "yesil"),
             };
-            var izg = Ui.Izgara(ekload, 3);
+            var izg = Ui.Izgara(kartlar, 3);
             var tablo = Ui.Tablo(new[]
                 {
                     new TabloSutunu("İş emri", false, "Auto"), new TabloSutunu("Ana firma", false, "1.6*"),
@@ -185,7 +185,7 @@ namespace FasonBant
                     new TabloSutunu("Termin", false, "Auto"), new TabloSutunu("Tahmini bitiş", false, "Auto"),
                     new TabloSutunu("Risk", false, "Auto"), new TabloSutunu("Bildir", false, "Auto"),
                 },
-                satirlar, null, rr => Gezgin.Ac("is_emri", riskli[rr].Item1.Id),
+                satirlar, null, rr => Gezgin.Ac("is_emri", riskli[rr].Ie.Id),
                 "Açık iş emri yok.");
             return Ui.Dikey(16, izg, Ui.Kart(Ui.GenisTablo(tablo, 1150)),
                 Ui.Ipucu("Günlük ortalama: iş emrinin son 5 üretim günündeki bant çıkışı (son operasyon adedi); üretim yoksa bant kapasitesi = çalışan × günlük dakika × hedef verim / toplam SMV. Tahmini bitiş pazar günleri atlanarak hesaplanır."));
@@ -195,7 +195,7 @@ namespace FasonBant
 
         public static object Personel(Uygulama app, SayfaBaglami b)
         {
-            var (bas, bit, on) = TarihFiltresi(b, Tr.AyBasi(null));
+            var (bas, bit, filtre) = TarihFiltresi(b, Tr.AyBasi(null));
             var para = Fb.ParaGorur(app);
             var uretim = app.Db.Satirlar(
                 "SELECT uk.`personel_id`, SUM(uk.`adet`) AS `adet`, SUM(uk.`tamir_adet`) AS `tamir`, " +
@@ -227,12 +227,12 @@ namespace FasonBant
                 {
                     Ui.Kalin(p.Metin("ad_soyad")),
                     app.Goster("personel", "gorev", p["gorev"]),
-                    !Cevir.Bos(p["bant_id"]) ? app.GorunumAdi("bant", p.Tam("bant_id")) : (object)"—",
+                    !Cevir.Bos(p["bant_id"]) ? app.GorunumAdi("bant", p.Tam("bant_id")) : "—",
                     Tr.SayiBicim(adet, 0), Tr.SayiBicim(dk, 0), Tr.SayiKisa(saat, 1),
                     Ui.Rozet("%" + Tr.SayiKisa(verim, 1), verim >= 70 ? "yesil" : verim >= 50 ? "sari" : (verim > 0 ? "kirmizi" : "gri"), true),
-                    adet > 0 ? "%" + Tr.SayiKisa((decimal)(u?.Tam("tamir") ?? 0) / adet * 100m, 1) : (object)"—",
+                    adet > 0 ? "%" + Tr.SayiKisa((decimal)(u?.Tam("tamir") ?? 0) / adet * 100m, 1) : "—",
                 };
-                // The amount cell and its column (line 223) are added under the same para flag, so
+                // The amount cell and its column are added under the same para flag, so
                 // cells and columns stay the same length.
                 if (para) hucre.Add(Tr.ParaBicim(u?["tutar"] ?? 0, "₺"));
                 satirlar.Add(hucre.ToArray());
@@ -248,7 +248,7 @@ namespace FasonBant
             if (para) sut.Add(new TabloSutunu("Parça başı tutar", true, "Auto"));
             var tablo = Ui.Tablo(sut, satirlar, null, rr => Gezgin.Ac("personel", idler[rr]),
                 "Bu dönemde üretim ya da puantaj kaydı yok.");
-            return Ui.Dikey(16, on, Ui.Kart(Ui.GenisTablo(tablo, 980)),
+            return Ui.Dikey(16, filtre, Ui.Kart(Ui.GenisTablo(tablo, 980)),
                 Ui.Ipucu("Verim = kazanılan dakika (adet × SMV) / puantajdaki çalışma dakikası × 100."));
         }
 
@@ -295,7 +295,7 @@ namespace FasonBant
             {
                 cekSatir.Add(new object[]
                 {
-                    c.Metin("no"), !Cevir.Bos(c["cari_id"]) ? app.GorunumAdi("cari", c.Tam("cari_id")) : (object)"—",
+                    c.Metin("no"), !Cevir.Bos(c["cari_id"]) ? app.GorunumAdi("cari", c.Tam("cari_id")) : "—",
                     Ui.SecimRozeti(app, "kasa_hareket", "odeme_sekli", c["odeme_sekli"]),
                     c.Metin("cek_senet_no"), Tr.TarihBicim(c["vade_tarihi"]),
                     Ui.SecimRozeti(app, "kasa_hareket", "cek_durumu", c["cek_durumu"]),
@@ -314,7 +314,7 @@ namespace FasonBant
                 var hucre = new List<object> { Ui.Kalin(app.GorunumAdi("cari", cariId)) };
                 foreach (string ad in kovalar.Keys)
                 {
-                    hucre.Add(dag.TryGetValue(ad, out var v) ? (object)Tr.ParaBicim(v, "₺") : "—");
+                    hucre.Add(dag.TryGetValue(ad, out var v) ? Tr.ParaBicim(v, "₺") : "—");
                     // Empty buckets show a dash but count as zero in the column total.
                     toplam[ad] += dag.TryGetValue(ad, out var w) ? w : 0m;
                 }
@@ -329,7 +329,7 @@ namespace FasonBant
             // The footer row is left out when there are no customers, so an empty table only shows
             // its empty message.
             object[] toplamSatir = cariSatir.Count > 0
-                ? new object[] { Ui.Kalin("Toplam") }.Concat(toplam.Values.Select(x => (object)FbArayuz.SagKalin(Tr.ParaBicim(x, "₺")))).ToArray()
+                ? new object[] { Ui.Kalin("Toplam") }.Concat(toplam.Values.Select(x => FbArayuz.SagKalin(Tr.ParaBicim(x, "₺")))).ToArray()
                 : null;
             var cariTablo = Ui.Tablo(sut, cariSatir, toplamSatir, rr => Gezgin.Ac("cari", cariIdler[rr]),
                 "Açık (onaylanmış, tahsil edilmemiş) mutabakat yok.");
