@@ -73,7 +73,7 @@ public static class FbBelgeler
                 sag.Paragraf("Bant adet girişi ekranında okutun.", Hiza.Orta, true);
             });
 
-        // The heading shows the stored total_adet, while the table footer shows the sum of the
+        // The heading shows the stored toplam_adet, while the table footer shows the sum of the
         // matrix. The two can differ.
         b.Kutu($"Asorti (renk × beden) · toplam {Tr.SayiBicim(kayit["toplam_adet"], 0)} adet", k =>
         {
@@ -189,8 +189,8 @@ public static class FbBelgeler
             // A second check is needed to leave the outer line loop once the cap is reached.
             if (etiketler.Count >= 600) break;
         }
-        // An empty result is possible when no line has bundle numbers or when the cap check never
-        // adds anything. In that case only the header and a hint are printed.
+        // An empty result means no line has bundle numbers. In that case only the header and a
+        // hint are printed.
         if (etiketler.Count == 0)
         {
             b.Paragraf("Bu kesim föyünde demet yok (kat sayısı ve beden oranlarını kontrol edin).");
@@ -201,7 +201,7 @@ public static class FbBelgeler
         b.Bosluk(6);
         // Label width is in SVG units. With a 6-unit gap, three labels sit at x = 0, 170 and 340,
         // and the last one ends at 504, the viewBox width.
-        decimal etiketMm = 164m;
+        decimal etiketGenislik = 164m;
         foreach (var grup in etiketler.Chunk(3))
         {
             var sb = new StringBuilder();
@@ -214,16 +214,16 @@ public static class FbBelgeler
                 var e = grup[i];
                 // The last group from Chunk(3) may hold one or two labels. Those are drawn from
                 // the left and leave the rest of the row empty.
-                decimal x = i * (etiketMm + 6m);
+                decimal x = i * (etiketGenislik + 6m);
                 var (barkodSvg, barkodGenislik, barkodYukseklik) = Fb.BarkodParcalari(e.Barkod, 40, 1.1m);
                 // The barcode is only ever shrunk, never enlarged, so that it fits inside the
                 // label width minus 12 units of margin, i.e. 152. For example, a 190-wide barcode
                 // is scaled by 0.8.
-                decimal olcek = Math.Min(1m, (etiketMm - 12m) / barkodGenislik);
+                decimal olcek = Math.Min(1m, (etiketGenislik - 12m) / barkodGenislik);
                 // The vertical offset uses the scaled height, so the barcode bottom always lands
                 // at y = 100 whatever the scale.
                 sb.Append("<g transform=\"translate(").Append(Rakam(x)).Append(",0)\">")
-                  .Append("<rect x=\"0.5\" y=\"0.5\" width=\"").Append(Rakam(etiketMm - 1m)).Append("\" height=\"")
+                  .Append("<rect x=\"0.5\" y=\"0.5\" width=\"").Append(Rakam(etiketGenislik - 1m)).Append("\" height=\"")
                   .Append(110 - 6).Append("\" fill=\"#fff\" stroke=\"#555\" stroke-width=\"0.8\" stroke-dasharray=\"3,2\"/>")
                   .Append("<text x=\"7\" y=\"15\" font-family=\"Segoe UI, Arial\" font-size=\"10.5\" font-weight=\"bold\" fill=\"#000\">")
                   .Append(Tr.H(e.Bilgi)).Append("</text>")
