@@ -61,10 +61,10 @@ public static class FbTestler
             // only the total and a spread of at most 1, not which size gets the extra piece.
             app.Dogrula(esit.Values.Sum() == 7 && esit.Values.Max() - esit.Values.Min() <= 1,
                 "Eşit oranda 7 adet 3/2/2 dağılmalı: " + Json(esit));
-            var (orant, kabul) = Fb.Aql(1200, "a25");
+            var (orneklem, kabul) = Fb.Aql(1200, "a25");
             // Checks the sampling table lookup for a lot of 1200 at AQL 2.5: a sample of 80 with
             // an acceptance number of 5.
-            app.Dogrula(orant == 80 && kabul == 5, "AQL 2.5, lot 1200: örneklem 80 / kabul 5 olmalı, bulunan " + orant + "/" + kabul);
+            app.Dogrula(orneklem == 80 && kabul == 5, "AQL 2.5, lot 1200: örneklem 80 / kabul 5 olmalı, bulunan " + orneklem + "/" + kabul);
         });
 
         d.Test("Kesilen adedi aşan bant girişi reddedilir; bant çıkışı, ücret kopyası ve durum güncellenir", app =>
@@ -72,7 +72,7 @@ public static class FbTestler
             // This test uses the first existing main-firm customer, line and active staff member,
             // so it expects seeded data to hold at least one of each.
             var cari = app.Listele("cari", new Kosul { ["tur"] = "ana_firma" }, "id ASC", 1)[0];
-            var (modelId, opilk, opSon) = TestModel(app, cari.Id);
+            var (modelId, opIlk, opSon) = TestModel(app, cari.Id);
             var bant = app.Listele("bant", new Kosul(), "id ASC", 1)[0];
             var pid = app.Listele("personel", new Kosul { ["durum"] = "aktif" }, "id ASC", 1)[0].Id;
             var ie = app.Kaydet("is_emri", new Kayit
@@ -103,7 +103,7 @@ public static class FbTestler
                 ["is_emri_id"] = ie,
             }, null, new[]
             {
-                new Kayit { ["personel_id"] = pid, ["model_operasyon_id"] = opilk, ["adet"] = 90 },
+                new Kayit { ["personel_id"] = pid, ["model_operasyon_id"] = opIlk, ["adet"] = 90 },
                 new Kayit { ["personel_id"] = pid, ["model_operasyon_id"] = opSon, ["renk"] = "Siyah", ["beden"] = "M", ["adet"] = 80 },
             }, S);
             var ie2 = app.Bul("is_emri", ie);
@@ -135,8 +135,6 @@ public static class FbTestler
                 ["bant_id"] = bant.Id,
                 ["is_emri_id"] = ie,
             }, null, new[] { new Kayit { ["personel_id"] = pid, ["model_operasyon_id"] = opSon, ["renk"] = "Siyah", ["beden"] = "M", ["adet"] = 30 } }, S));
-            // The new output is checked against the cut count: 80 already produced plus 30 is 110,
-            // over the 100 cut.
             app.Dogrula(redd, "80 + 30 = 110 adet, kesilen 100 adedi aştığı için reddedilmeliydi.");
             // Asortide olmayan renk-beden satırı da reddedilir.
             redd = Engellendi(() => app.Kaydet("uretim_fisi", new Kayit
@@ -184,23 +182,21 @@ public static class FbTestler
             }, null, new[] { new Kayit { ["kalem_turu"] = "urun", ["renk"] = "Beyaz", ["beden"] = "L", ["miktar"] = 100 } }, S);
             // Sevk ships 10 more on top of the 100 already shipped. That makes 110, above the 102
             // allowed by a 2% tolerance on 100 incoming pieces.
-            var sevkTamam = Engellendi(Sevk);
-            app.Dogrula(sevkTamam, "Gelen kesimli 100 adede karşı 110 adet sevk (tolerans %2) reddedilmeliydi.");
+            var fazlaSevkEngellendi = Engellendi(Sevk);
+            app.Dogrula(fazlaSevkEngellendi, "Gelen kesimli 100 adede karşı 110 adet sevk (tolerans %2) reddedilmeliydi.");
 
             // 3 onaylı atölye firesi + 2 onaylı ana firma kumaş firesi + 4 onaysız atölye firesi.
-            var onayli = Uq("atolye", 1, 3);
+            var onayli = FireKaydi("atolye", 1, 3);
             // The main firm's fabric scrap is approved but is not a workshop fault, so it must not
             // reduce the base.
-            Uq("ana_firma_kumas", 1, 2);
+            FireKaydi("ana_firma_kumas", 1, 2);
             // Unapproved workshop scrap must stay unlinked and not be deducted.
-            var onaysiz = Uq("atolye", 0, 4);
+            var onaysiz = FireKaydi("atolye", 0, 4);
 
             // Son 30 günün mutabakatı: matrah 100 × 20 = 2000 − 3 fire × 50 = 1850.
             var id = Fb.MutabakatOlustur(app, cariId, new[] { sevk }, Gun(-30), Tr.Bugun());
             var m = app.Bul("mutabakat", id);
             var oran = m.Ondalik("kdv_orani");
-            // 100 shipped × 20 labour price = 2000, minus 3 approved workshop scrap × 50 per unit
-            // = 1850.
             var matrah = 1850m;
             var kdv = Fb.Yuvarla(matrah * oran / 100m, 2);
             // The withheld part of VAT comes from the tevkifat_yuzde setting, with 70% as the
@@ -213,9 +209,9 @@ public static class FbTestler
                 "Tevkifat " + Tr.SayiKisa(tevkif, 2) + " ve ödenecek " + Tr.SayiKisa(matrah + kdv - tevkif, 2) + " olmalı: " + m.Metin("tevkif_edilen_kdv") + " / " + m.Metin("odenecek_tutar"));
             app.Dogrula(app.Bul("irsaliye", sevk).Tam("mutabakat_id") == id && app.Bul("kalite_kontrol", onayli).Tam("mutabakat_id") == id && Cevir.Bos(app.Bul("kalite_kontrol", onaysiz)["mutabakat_id"]),
                 "İrsaliye ve onaylı fire mutabakata bağlanmalı, onaysız fire bağlanmamalı.");
-            // Ur reuses the already reconciled dispatch note. Linking a note to a second
-            // reconciliation must be refused.
-            var ikinciMutabakat = Engellendi(Ur);
+            // TekrarMutabakat reuses the already reconciled dispatch note. Linking a note to a
+            // second reconciliation must be refused.
+            var ikinciMutabakat = Engellendi(TekrarMutabakat);
             app.Dogrula(ikinciMutabakat, "Aynı irsaliye ikinci bir mutabakata bağlanamamalı.");
 
             // Approval comes before collection, so the payment can move the status to paid.
@@ -245,7 +241,7 @@ public static class FbTestler
                     ["tarih"] = Tr.Bugun(),
                 }, null, new[] { new Kayit { ["kalem_turu"] = "urun", ["renk"] = "Beyaz", ["beden"] = "L", ["miktar"] = 10 } }, S);
             }
-            long Uq(string sorumlu, int onay, int fire) => app.Kaydet("kalite_kontrol", new Kayit
+            long FireKaydi(string sorumlu, int onay, int fire) => app.Kaydet("kalite_kontrol", new Kayit
             {
                 ["tarih"] = Tr.Bugun(),
                 ["kontrol_turu"] = "son_kontrol",
@@ -258,7 +254,7 @@ public static class FbTestler
                 ["fire_sorumlusu"] = sorumlu,
                 ["musteri_onayli"] = onay,
             }, null, null, S);
-            void Ur() => app.Kaydet("mutabakat", new Kayit
+            void TekrarMutabakat() => app.Kaydet("mutabakat", new Kayit
             {
                 ["cari_id"] = cariId,
                 ["yon"] = "alacak",
@@ -296,8 +292,6 @@ public static class FbTestler
                 ["mola_dk"] = 60,
             }, null, null, S);
             var p = app.Bul("puantaj", pu);
-            // 08:00 to 19:00 is 11 hours. Minus a 60-minute break that is 10 hours, of which 7.5
-            // are normal and 2.5 are overtime.
             app.Dogrula(Math.Abs(p.Ondalik("calisma_saati") - 10) < 0.01m && Math.Abs(p.Ondalik("fazla_mesai_saat") - 2.5m) < 0.01m,
                 "08:00–19:00, 60 dk mola: 10 saat çalışma, 2,5 saat fazla mesai olmalı: " + p.Metin("calisma_saati") + " / " + p.Metin("fazla_mesai_saat"));
             // A second timesheet for the same person and date must be rejected even without clock
@@ -380,8 +374,7 @@ public static class FbTestler
                 ["ucret_tipi"] = "sabit",
                 ["aylik_net_ucret"] = 30000,
             }, null, null, S);
-            // 268 saat fazla mesaili kayıt, doğrulamalar atlanarak doğrudan veritabanına eklenir.
-            var zd = Tr.Simdi();
+            var simdi = Tr.Simdi();
             // Writing straight through Db skips validation. This seeds 268 overtime hours in one
             // row instead of many days. The audit and flag columns are filled by hand because
             // nothing else sets them on this path.
@@ -395,8 +388,8 @@ public static class FbTestler
                 ["kilitli"] = 0,
                 ["mola_dk"] = 60,
                 ["gece_calismasi"] = 0,
-                ["olusturma"] = zd,
-                ["guncelleme"] = zd,
+                ["olusturma"] = simdi,
+                ["guncelleme"] = simdi,
             });
             // 10 working hours carry 2.5 overtime hours, and 268 + 2.5 = 270.5 goes over the
             // yearly 270-hour cap.
@@ -426,7 +419,7 @@ public static class FbTestler
     }
 
     /// <summary>Testler için iki operasyonlu (ikincisi son operasyon) bir model kartı kaydeder.</summary>
-    private static (long model, long op1, long op2) TestModel(Uygulama app, long cariId)
+    private static (long modelId, long opIlk, long opSon) TestModel(Uygulama app, long cariId)
     {
         // A random suffix keeps model names distinct when tests run repeatedly against the same
         // data.
