@@ -99,8 +99,8 @@ public static class FbDemo
         IE(ege, elb, b2, 16, "kesim_dikim", 45, "Siyah/36:120 Siyah/38:200 Siyah/40:120");
 
         // ---------- Kesim föyleri ----------
-        void KF(long ie, int gun, string kumas, decimal pastal, long kat, decimal harcanan, string oran) =>
-            K("kesim_foyu", R("is_emri_id", ie, "tarih", G(gun), "kumas", "Süprem %100 pamuk", "kumas_renk", kumas, "top_lot_no", "L" + Demo.MtRand(1000, 9999),
+        void KF(long ie, int gun, string kumasRenk, decimal pastal, long kat, decimal harcanan, string oran) =>
+            K("kesim_foyu", R("is_emri_id", ie, "tarih", G(gun), "kumas", "Süprem %100 pamuk", "kumas_renk", kumasRenk, "top_lot_no", "L" + Demo.MtRand(1000, 9999),
                 "pastal_boyu_m", pastal, "kat_sayisi", kat, "demet_buyuklugu", 20, "harcanan_kumas_m", harcanan), RB("beden_oran", oran));
         KF(ieB, -9, "Beyaz", 4.2m, 240, 1015, "Beyaz/S:1 Beyaz/M:2 Beyaz/L:2 Beyaz/XL:1");
         KF(ieB, -7, "Lacivert", 1.6m, 280, 452, "Lacivert/M:1 Lacivert/L:1");
