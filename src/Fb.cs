@@ -351,10 +351,10 @@ public static class Fb
     /// <summary>Tam bir &lt;svg&gt; olarak Code 128 barkodu, altında okunur metin.</summary>
     public static string BarkodSvg(string kod, decimal yukseklik, decimal modul)
     {
-        var (svg, g, y) = BarkodParcalari(kod, yukseklik, modul);
-        string G = BarkodSayi(g), H = BarkodSayi(y + 14);
-        return $"<svg xmlns=\"http://www.w3.org/2000/svg\" viewBox=\"0 0 {G} {H}\" width=\"{G}\" height=\"{H}\"><rect width=\"{G}\" height=\"{H}\" fill=\"#fff\"/>{svg}"
-            + $"<text x=\"{BarkodSayi(g / 2)}\" y=\"{BarkodSayi(y + 12)}\" text-anchor=\"middle\" font-family=\"Consolas, monospace\" font-size=\"11\">{Tr.H(kod)}</text></svg>";
+        var (svg, genislik, cubukBoyu) = BarkodParcalari(kod, yukseklik, modul);
+        string en = BarkodSayi(genislik), boy = BarkodSayi(cubukBoyu + 14);
+        return $"<svg xmlns=\"http://www.w3.org/2000/svg\" viewBox=\"0 0 {en} {boy}\" width=\"{en}\" height=\"{boy}\"><rect width=\"{en}\" height=\"{boy}\" fill=\"#fff\"/>{svg}"
+            + $"<text x=\"{BarkodSayi(genislik / 2)}\" y=\"{BarkodSayi(cubukBoyu + 12)}\" text-anchor=\"middle\" font-family=\"Consolas, monospace\" font-size=\"11\">{Tr.H(kod)}</text></svg>";
     }
 
     /// <summary>
@@ -482,9 +482,9 @@ public static class Fb
         if (urun.Any(s => s.Ondalik("miktar") < 0)) throw new Hata("İrsaliye miktarı eksi olamaz.");
         k["toplam_adet"] = (long)urun.Sum(s => s.Ondalik("miktar"));
 
-        if (tur != "musteriye_sevk" || k.TamVeyaNull("is_emri_id") is not long ie) return;
-        var h = IeHareket(app, ie, k.Id);
-        var asorti = app.Kalemler("is_emri", ie);
+        if (tur != "musteriye_sevk" || k.TamVeyaNull("is_emri_id") is not long isEmriId) return;
+        var h = IeHareket(app, isEmriId, k.Id);
+        var asorti = app.Kalemler("is_emri", isEmriId);
         decimal Net(Dictionary<string, decimal>? x) => H(x, "sevk") - H(x, "tamire_gelen");
         foreach (var g in urun.GroupBy(s => Anahtar(s["renk"], s["beden"])))
         {
