@@ -18,7 +18,7 @@ internal static class Kabuk
     private static Action? _ciz;
     private static TextBlock? _durum;
     private static Window? _pencere;
-    private static int _hata;
+    private static int _hataSayisi;
 
     private static Uygulama App => Gezgin.App;
 
@@ -55,7 +55,7 @@ internal static class Kabuk
             png.Save(f);
             Console.WriteLine(Path.Combine(klasor, s.Ad + ".png"));
         }
-        return _hata;
+        return _hataSayisi;
     }
 
     private static Application Hazirla(ArayuzSektoru sektor, Uygulama app)
@@ -163,7 +163,7 @@ internal static class Kabuk
         }
         catch (Exception e)
         {
-            _hata++;
+            _hataSayisi++;
             return Ui.Uyari(e.GetBaseException().Message, "hata");
         }
     }

@@ -114,7 +114,7 @@ public sealed class SecimAlani : ContentControl
         var l = secenekler.ToList();
         if (yerTutucu != null) l.Insert(0, new SecimOgesi("", yerTutucu));
         _kutu.ItemsSource = l;
-        _kutu.SelectedItem = l.FirstOrDefault(o => o.Deger == secili) ?? l.FirstOrDefault(o => yerTutucu != null);
+        _kutu.SelectedItem = l.FirstOrDefault(o => o.Deger == secili) ?? (yerTutucu != null ? l[0] : null);
         Content = Ui.Etiketli(etiket, zorunlu, _kutu);
     }
 
@@ -305,7 +305,7 @@ public static class Ui
                 i++;
             }
         }
-        Satir(s.Select(c => (object?)c.Baslik), true, null);
+        Satir(s.Select(c => c.Baslik), true, null);
         for (var i = 0; i < satirlar.Count; i++)
             Satir(satirlar[i], false, renk?.Invoke(i) is { } rk ? Firca(rk, 0x1c) : cizgili && i % 2 == 1 ? Zemin : null);
         if (satirlar.Count == 0 && yerBos != null)

@@ -64,8 +64,8 @@ public sealed class Veritabani
 
     private SqliteCommand Komut(string sql, object?[] p)
     {
-        var k = _baglanti.CreateCommand();
-        k.Transaction = _islem;
+        var komut = _baglanti.CreateCommand();
+        komut.Transaction = _islem;
         var sb = new System.Text.StringBuilder();
         int n = 0;
         char? tirnak = null;
@@ -80,13 +80,13 @@ public sealed class Veritabani
             }
             sb.Append(c);
         }
-        k.CommandText = sb.ToString();
+        komut.CommandText = sb.ToString();
         for (var i = 0; i < p.Length; i++)
-            k.Parameters.AddWithValue("$p" + (i + 1), Deger(p[i]));
-        return k;
+            komut.Parameters.AddWithValue("$p" + (i + 1), ParametreDegeri(p[i]));
+        return komut;
     }
 
-    private static object Deger(object? v) => v switch
+    private static object ParametreDegeri(object? v) => v switch
     {
         null => DBNull.Value,
         decimal m => (double)m,
@@ -97,14 +97,14 @@ public sealed class Veritabani
 
     public int Calistir(string sql, params object?[] p)
     {
-        using var k = Komut(sql, p);
-        return k.ExecuteNonQuery();
+        using var komut = Komut(sql, p);
+        return komut.ExecuteNonQuery();
     }
 
     public List<Kayit> Satirlar(string sql, params object?[] p)
     {
-        using var k = Komut(sql, p);
-        using var r = k.ExecuteReader();
+        using var komut = Komut(sql, p);
+        using var r = komut.ExecuteReader();
         var liste = new List<Kayit>();
         while (r.Read())
         {
@@ -120,8 +120,8 @@ public sealed class Veritabani
 
     public object? Deger(string sql, params object?[] p)
     {
-        using var k = Komut(sql, p);
-        var v = k.ExecuteScalar();
+        using var komut = Komut(sql, p);
+        var v = komut.ExecuteScalar();
         return v is DBNull ? null : v;
     }
 
