@@ -93,9 +93,9 @@ public class IsEmriTestleri
         var kod = no + ".52";
         Assert.Equal((10 + 11 * (kod.Length + 2) + 13 + 10) * 1.1m, Fb.BarkodParcalari(kod, 40, 1.1m).Genislik);
 
-        (long?, string?, string?, long?) Kod(string k)
+        (long?, string?, string?, long?) Kod(string barkod)
         {
-            var (ie, renk, beden, demet) = Fb.BarkodCoz(app, k);
+            var (ie, renk, beden, demet) = Fb.BarkodCoz(app, barkod);
             return (ie?.Id, renk, beden, demet);
         }
     }

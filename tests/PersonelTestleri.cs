@@ -4,7 +4,7 @@ using Xunit;
 
 namespace FasonBant.Tests;
 
-/// <summary>Puantaj, hakediş ve dönem kilidi (issue 5).</summary>
+/// <summary>Puantaj, hakediş ve dönem kilidi.</summary>
 public class PersonelTestleri
 {
     private static readonly KaydetSecenek S = KaydetSecenek.SessizSecenek;
@@ -86,8 +86,8 @@ public class PersonelTestleri
 
         // Dönem içinde işe giren: girişten önceki 10 gün ücretsiz.
         var yeni = Personel(app, "sabit", 30000m, Y + "-05-11");
-        var y = Fb.HakedisHesapla(app, app.Bul("personel", yeni)!, Y + "-05").Veri;
-        Assert.Equal((20m, 20000m), (y.Ondalik("ucretli_gun"), y.Ondalik("sabit_hakedis")));
+        var yeniVeri = Fb.HakedisHesapla(app, app.Bul("personel", yeni)!, Y + "-05").Veri;
+        Assert.Equal((20m, 20000m), (yeniVeri.Ondalik("ucretli_gun"), yeniVeri.Ondalik("sabit_hakedis")));
     }
 
     [Fact]
